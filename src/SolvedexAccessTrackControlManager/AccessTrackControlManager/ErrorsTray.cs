@@ -1,0 +1,8 @@
+namespace AccessTrackControlManager
+{
+    class ErrorsTray
+    {
+        public const string Error_GetControl =  "Não é possível controlar o terminal!";
+        public const string Error_FreeDevice = "Erro ao libertar terminal";
+    }
+}
