@@ -1,7 +1,7 @@
 using AccessLogic;
 using AccessLogic.AccessDevices;
 using AccessLogic.AccessEntities;
-using AccessLogic.AccessEntities.Moviments;
+using static AccessLogic.AccessEntities.Moviments;
 using KimaldiKeyboardManager;
 using PanelDeviceConnection;
 using System;

@@ -98,7 +98,7 @@ namespace AccessTrackControlManager
                                 if (doorID == Convert.ToInt32(inbioConfigurations.Rows[i]["doorNumber"]))
                                 {
                                     int configTimeDoor = Convert.ToInt32(inbioConfigurations.Rows[i]["isTimeDoor"]);
-                                    int configIsAccessDoor = Convert.ToInt32(inbioConfigurations.Rows[i]["isTimeDoor"]);
+                                    int configIsAccessDoor = Convert.ToInt32(inbioConfigurations.Rows[i]["isAccessDoor"]);
                                     if (configTimeDoor == 0) is_timeTrack = false;
                                     else if (configTimeDoor == 1) is_timeTrack = true;
 
@@ -327,6 +327,7 @@ namespace AccessTrackControlManager
             ArrayList userSchedules = new ArrayList();
             DeviceRestrictTimezone objDevRestrictTz = new DeviceRestrictTimezone();
             Visitors objVis = new Visitors();
+            AccessTimeZone objATZ = new AccessTimeZone();
             bool retval = true;
 
             if (_acTrack.Devs.AllDevices.ContainsKey(idDevice))
@@ -342,11 +343,13 @@ namespace AccessTrackControlManager
 
                         if (idDevRestTZ != "00000000-0000-0000-0000-000000000000")
                         {
-                           userSchedules.Add(idDevRestTZ);
+                           objATZ.LoadAccessTimeZone(idDevRestTZ);
+                           userSchedules.Add(objATZ.NumberTimeZones);
                         }
                         else
                         {
-                            userSchedules.Add(idTimezone);
+                            objATZ.LoadAccessTimeZone(idTimezone);
+                            userSchedules.Add(objATZ.NumberTimeZones);
                         }
 
                         if (!(dc.TimeTrackDeviceType != DeviceConnections.DeviceConnection.TimeTrackDevicesType.Suprema &&
@@ -666,7 +669,7 @@ namespace AccessTrackControlManager
 
                     dc.StopRealTimeReads();
                     dtMoveDB = dc.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
-                    string sSQLLine = "SET DATEFORMAT ymd ";
+                    string sSQLLine = "";
                     try
                     {
                         Moviments objMov = new Moviments();
@@ -709,9 +712,9 @@ namespace AccessTrackControlManager
                                     dRows[i]["eventType"].ToString()
                                     ));
                                 sSQLLine += string.Format(
-                                    "\r\nif not exists (select * from MovimentsFromDevice WHERE [idDevices] = '{0}' AND dwEnrollNumber = '{1}' AND dwVerifyMode = '{2}' AND dwInOUTMode = '{3}' AND dwWorkCode = '{4}' AND dwDate = '{5}' AND doorID = '{6}' AND tnaEvent = '{7}' AND eventType = '{8}')" +
                                     "\r\nINSERT INTO [MovimentsFromDevice] (idDevices, dwEnrollNumber, dwVerifyMode, dwInOUTMode, dwWorkCode, dwDate, doorID, tnaEvent, eventType, imported, createdAt) " +
-                                    "\r\nVALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{10}');\r\n",
+                                    "\r\nSELECT '{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{10}'" +
+                                    "\r\nWHERE NOT EXISTS (select * from MovimentsFromDevice WHERE [idDevices] = '{0}' AND dwEnrollNumber = '{1}' AND dwVerifyMode = '{2}' AND dwInOUTMode = '{3}' AND dwWorkCode = '{4}' AND dwDate = '{5}' AND doorID = '{6}' AND tnaEvent = '{7}' AND eventType = '{8}');\r\n",
                                     EscapeSqlLiteral(dc.IdDevice),
                                     EscapeSqlLiteral(dRows[i]["dwEnrollNumber"].ToString()),
                                     EscapeSqlLiteral(dRows[i]["dwVerifyMode"].ToString()),
@@ -729,7 +732,7 @@ namespace AccessTrackControlManager
                                 if (c == 100)
                                 {
                                     objMov.ExecuteQueries(sSQLLine);
-                                    sSQLLine = "SET DATEFORMAT ymd ";
+                                    sSQLLine = "";
                                     c = 0;
                                 }
                             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using VirdiServer;
 using AccessLogic;
-using AccessLogic.Controls;
 using AccessLogic.AccessDevices;
 using AccessLogic.AccessEntities;
 using KimaldiKeyboardManager;
@@ -12,13 +11,9 @@ using AccessUtils;
 using TCP_Messages.ServerToClientMessages;
 using TCP_Messages.ClientToServerMessages;
 using System.Data;
-using AccessUtils.LogManager;
 using System.Windows.Forms;
-using AccessLogic.Constants;
 using System.Timers;
 using System.Collections.Concurrent;
-using PanelDeviceConnection.OpenDeviceConnection;
-using PanelDeviceConnection.OpenDevices;
 
 namespace AccessTrackControlManager
 {

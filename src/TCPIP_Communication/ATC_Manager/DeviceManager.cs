@@ -17,7 +17,7 @@ namespace AccessTrackControlManager
         public DataTable GetUsersOnDevice(string deviceID, int doorsInBio, out bool import)
         {
             import = false;
-            DataTable dtUsers = new DataTable();
+            DataTable dtUsers = AccessUtils.AccessUtils.GenerateUserInformationTable();
             try
             {
                 if (_deviceList.ContainsKey(deviceID))

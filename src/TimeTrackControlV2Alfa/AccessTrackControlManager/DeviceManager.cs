@@ -17,13 +17,8 @@ namespace AccessTrackControlManager
 {
     public partial class DeviceManager
     {
-        Hashtable _deviceList;
-        Hashtable _devicesKeyManagers;
 
-        AccessTrack _acTrack;
-        private IN_OUT_SensorsSequence _in_Out_Sequence;
 
-        DateTime _lastBioMaxLastVisitorProcess;
 
         /// <summary>
         /// Process new moviment received from a device

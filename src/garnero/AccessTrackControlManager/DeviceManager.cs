@@ -10,7 +10,6 @@ using System.Threading;
 using AccessLogic;
 using AccessLogic.AccessDevices;
 using AccessLogic.AccessEntities;
-using AccessLogic.Exception;
 using AccessUtils;
 using DeviceConnections;
 using PanelDeviceConnection;

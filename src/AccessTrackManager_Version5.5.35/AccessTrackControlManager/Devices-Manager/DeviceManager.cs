@@ -6,16 +6,9 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Linq;
 using AccessEntities = AccessLogic.AccessEntities;
-using TCP_Messages = TCP_Messages;
-using DeviceConnections = DeviceConnections;
-using PanelDeviceConnection = PanelDeviceConnection;
-using KimaldiKeyboardManager = KimaldiKeyboardManager;
-using SupremaVirdi_Server = SupremaVirdi_Server;
-using ThermalDotNet = ThermalDotNet;
 using AccessLogic;
 using AccessUtils;
 using AccessDevices = AccessLogic.AccessDevices;
-using TypeConverters;
 
 namespace AccessTrackControlManager
 {
