@@ -87,7 +87,7 @@ namespace AccessLogic
             con.Open();
             if (!_schemaDone)
             {
-                string schema = Path.Combine(Path.GetDirectoryName(typeof(DataBase).Assembly.Location), "schema.sql");
+                string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql");
                 using (SqliteCommand cmd = new SqliteCommand(File.ReadAllText(schema), con))
                     cmd.ExecuteNonQuery();
                 _schemaDone = true;

@@ -1,0 +1,4 @@
+namespace KimaldiKeyboardManager
+{
+    public delegate void OnResultKeyboardEventHandler(object sender, KeyboardInfoEventArgs e);
+}

@@ -1,0 +1,33 @@
+namespace TCP_Messages.ClientToServerMessages
+{
+    public enum CommandType
+    {
+        GetOfflineMoviments,
+        DeleteAdmin,
+        DeleteUsers,
+        StartEnroll,
+        ReadCard,
+        GetUsers,
+        Release,
+        Connect,
+        Disconnect,
+        ReleaseAll,
+        GrantAccess,
+        GetStatusDevice,
+        SetAccessTime,
+        SetDeviceTime,
+        DeleteLog,
+        SetTimeZone,
+        SetUserTimeZone,
+        SetDeviceTimeZone,
+        ChangeInbioParameters,
+        AddInbioData,
+        AddInbioDeviceEvents,
+        DeleteInbioDeviceEvents,
+        AddInbioMultiCard,
+        DeleteInbioMultiCard,
+        GetInfo,
+        GetTerminalParameters,
+        SetTerminalParameters
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the terminal SDKs: the arguments of a terminal event, filled from a line its TCP peer sent.
+using System;
+
+namespace DeviceConnections
+{
+    public class UHFReaderSchedule : EventArgs
+    {
+        public string IdDevice { get; internal set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the parking-lot LED display panels: the colours of a display text.
+namespace PanelDeviceConnection
+{
+    public enum TextColor
+    {
+        Green,
+        Red
+    }
+}
