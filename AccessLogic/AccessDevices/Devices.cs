@@ -385,19 +385,20 @@ namespace AccessLogic.AccessDevices
         public static DeviceType GetDeviceType(DataTable dtDevices, string idDevice)
         {
             DataRow row = FindRow(dtDevices, idDevice);
-            if (row == null || row["deviceType"].ToString() == "")
+            DeviceType type;
+            if (row == null || !Enum.TryParse(row["deviceType"].ToString(), false, out type) || !Enum.IsDefined(typeof(DeviceType), type))
                 return DeviceType.unknowType;
-            return (DeviceType)Enum.Parse(typeof(DeviceType), row["deviceType"].ToString());
+            return type;
         }
 
-        // The member of the same name when there is one, else the terminal family it belongs to.
+        // The terminal family it belongs to (the members getidDeviceType knows), never a deviceType-column member.
         public static DeviceType GetDeviceType(DeviceConnection.DevicesType type)
         {
-            DeviceType sameName;
-            if (Enum.TryParse(type.ToString(), false, out sameName))
-                return sameName;
             switch (type)
             {
+                case DeviceConnection.DevicesType.ControlCardKimaldi:
+                case DeviceConnection.DevicesType.ControlCardTarjoo:
+                    return DeviceType.kimaldi;
                 case DeviceConnection.DevicesType.c3:
                     return DeviceType.zkC3;
                 case DeviceConnection.DevicesType.inbio5:
@@ -419,6 +420,7 @@ namespace AccessLogic.AccessDevices
                 case DeviceConnection.DevicesType.ZkSpeedFace:
                 case DeviceConnection.DevicesType.G3Faceid:
                 case DeviceConnection.DevicesType.Sillkfacepalm:
+                case DeviceConnection.DevicesType.ZkIface:
                     return DeviceType.ZKiFace;
                 case DeviceConnection.DevicesType.ZkF4:
                 case DeviceConnection.DevicesType.ZkF7:
@@ -438,6 +440,11 @@ namespace AccessLogic.AccessDevices
                     return DeviceType.supremaBioEntry;
                 case DeviceConnection.DevicesType.SupremaBioStation:
                     return DeviceType.supremaBioStation;
+                case DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_Slim:
+                    return DeviceType.supremaXPassSlim;
+                case DeviceConnection.DevicesType.ISO_Card_Reader_Suprema:
+                case DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay:
+                case DeviceConnection.DevicesType.ControlCardTarjooSuprema:
                 case DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_QR_Code:
                 case DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate:
                 case DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate_Vehicle_GateIn:

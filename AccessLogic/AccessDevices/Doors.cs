@@ -61,7 +61,8 @@ namespace AccessLogic.AccessDevices
 
         /// <summary>
         /// Puts into deviceDoors[idDevice] a Hashtable door number (int) → Doors with the doors of the device.
-        /// Key -1 is the door of readers that report no door number: the door numbered -1, else the device's first door.
+        /// Key -1 is the door of readers that report no door number: the door numbered -1, else the device's first door,
+        /// else (a device without doors) new Doors().
         /// </summary>
         public Hashtable GetDeviceDoors(Hashtable deviceDoors, string idDevice)
         {
@@ -71,8 +72,8 @@ namespace AccessLogic.AccessDevices
             {
                 doors[Convert.ToInt32(row["doorNumber"])] = new Doors(row);
             }
-            if (dt.Rows.Count > 0 && !doors.ContainsKey(-1))
-                doors[-1] = doors[Convert.ToInt32(dt.Rows[0]["doorNumber"])];
+            if (!doors.ContainsKey(-1))
+                doors[-1] = dt.Rows.Count > 0 ? doors[Convert.ToInt32(dt.Rows[0]["doorNumber"])] : new Doors();
             deviceDoors[idDevice] = doors;
             return deviceDoors;
         }

@@ -23,11 +23,9 @@ namespace AccessLogic.AccessEntities
         /// <summary>The slot number of the time zone in the terminals.</summary>
         public int NumberTimeZones { get; private set; }
 
+        // An id that is not found leaves the object as it was.
         public void LoadAccessTimeZone(string idTimeZone)
         {
-            IdTimeZones = String.Empty;
-            NumberTimeZones = 0;
-            _blocks = new DataTable();
             try
             {
                 DataTable dt = DataBase.Query("SELECT idTimeZones, numberTimeZones, name FROM TimeZones WHERE idTimeZones = @p0", idTimeZone);
