@@ -4,8 +4,9 @@ using AccessLogic.AccessEntities;
 namespace AccessLogic
 {
     /// <summary>
-    /// A sequence of parking lot sensors performed by a vehicle: the lot's sensors, the direction they mean
-    /// and the inputs that fired.
+    /// A sequence of parking lot sensors performed by a vehicle: the lot's sensors and the direction they mean.
+    /// The vehicle is counted when its sequence begins, so none of it is left pending: PerformedSequence starts
+    /// empty and the board's next input change begins the next sequence (or none, when no sensor is active).
     /// </summary>
     public class IN_OUT_SensorsSequence
     {
@@ -17,7 +18,7 @@ namespace AccessLogic
         {
             MovimentType = direction;
             PLotSensors = sensors;
-            PerformedSequence = new List<int>(sensors.ActiveInputs);
+            PerformedSequence = new List<int>();
         }
     }
 }

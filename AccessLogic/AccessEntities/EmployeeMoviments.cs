@@ -150,7 +150,8 @@ namespace AccessLogic.AccessEntities
         }
 
         /// <summary>
-        /// The employees whose latest movement was made on one of the devices of the list ("'id1', 'id2'").
+        /// The employees whose latest movement was an access granted, not an exit, on one of the devices of the list
+        /// ("'id1', 'id2'"): the people inside the zone of those devices.
         /// </summary>
         public DataTable GetEmployeesLastMoviment(string idDevicesList)
         {
@@ -162,6 +163,7 @@ namespace AccessLogic.AccessEntities
                     "FROM EmployeeMoviments m JOIN Employees e ON e.idEmployees = m.idEmployees " +
                     "WHERE m.idMovimentsEmployees = (SELECT m2.idMovimentsEmployees FROM EmployeeMoviments m2 " +
                     "WHERE m2.idEmployees = m.idEmployees ORDER BY m2.date DESC, m2.createdAt DESC LIMIT 1) " +
+                    "AND m.movimentType = '" + Oids.oidMovimentsTypeAccessGranted + "' AND IFNULL(m.idMovimentsDirection, '') <> '" + Oids.oidMovimentsDirectionExit + "' " +
                     "AND m.idDevices IN (" + Placeholders(ids.Length) + ")", ids);
             }
             catch (Exception ex)

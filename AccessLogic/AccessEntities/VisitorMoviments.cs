@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using AccessLogic.AccessDevices;
+using AccessUtils;
 
 namespace AccessLogic.AccessEntities
 {
@@ -142,7 +143,8 @@ namespace AccessLogic.AccessEntities
         }
 
         /// <summary>
-        /// The visitors whose latest movement was made on one of the devices of the list ("'id1', 'id2'").
+        /// The visitors whose latest movement was an access granted, not an exit, on one of the devices of the list
+        /// ("'id1', 'id2'"): the people inside the zone of those devices.
         /// </summary>
         public DataTable GetVisitorsLastMoviment(string idDevicesList)
         {
@@ -154,6 +156,7 @@ namespace AccessLogic.AccessEntities
                     "FROM VisitorMoviments m JOIN Visitors v ON v.idVisitors = m.idVisitors " +
                     "WHERE m.idMovimentsVisitors = (SELECT m2.idMovimentsVisitors FROM VisitorMoviments m2 " +
                     "WHERE m2.idVisitors = m.idVisitors ORDER BY m2.date DESC, m2.createdAt DESC LIMIT 1) " +
+                    "AND m.movimentType = '" + Oids.oidMovimentsTypeAccessGranted + "' AND IFNULL(m.idMovimentsDirection, '') <> '" + Oids.oidMovimentsDirectionExit + "' " +
                     "AND m.idDevices IN (" + EmployeeMoviments.Placeholders(ids.Length) + ")", ids);
             }
             catch (Exception ex)

@@ -105,7 +105,8 @@ namespace NetworkServerComunication
                 }
                 catch (Exception ex)
                 {
-                    if (CanListen && OnError != null)
+                    // an abort (the process or its domain ending) is no listener failure: restarting would loop
+                    if (CanListen && OnError != null && !(ex is ThreadAbortException))
                         OnError(this, ex);
                     return;
                 }
