@@ -76,6 +76,9 @@ namespace AccessTrackControlManager.Tests
         {
             AdminClient admin = new AdminClient(Port);
             _owned.Add(admin);
+            // once its first command is answered the server has it in its broadcast list
+            admin.Command(CommandType.GetStatusDevice, "ping");
+            admin.Receive<TCP_Messages.ServerToClientMessages.StatusDevice_SC>(s => s.DeviceId == "ping");
             return admin;
         }
 

@@ -7,16 +7,21 @@ namespace AccessTrackControlManager.Tests
     public class StartTests
     {
         [Fact]
-        public void StartConnectsTheTerminalAndAnswersItsStatus()
+        public void StartConnectsEveryEnabledNonAdmsTerminalOnly()
         {
             using (Harness h = new Harness())
             {
-                Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
+                Terminal enabled = h.AddTerminal("ZkIclock", "zkBiO");
+                Terminal disabled = h.AddTerminal("ZkIclock", "zkBiO");
+                Harness.Sql("UPDATE Devices SET enable = 0 WHERE idDevices = @p0", disabled.Id);
+                Terminal adms = h.AddTerminal("ZkIclock", "zkBiO", "isAdms", 1);
                 h.Start();
-                t.Expect("time ");
+                enabled.Expect("time ");
+                Assert.False(disabled.Got("time "));
+                Assert.False(adms.Got("time "));
                 AdminClient admin = h.Admin();
-                admin.Command(CommandType.GetStatusDevice, t.Id);
-                Assert.True(admin.Receive<StatusDevice_SC>(s => s.DeviceId == t.Id).IsOnline);
+                admin.Command(CommandType.GetStatusDevice, adms.Id);
+                Assert.False(admin.Receive<StatusDevice_SC>(s => s.DeviceId == adms.Id).IsOnline);
             }
         }
     }
