@@ -18,10 +18,10 @@ namespace KimaldiKeyboardManager
             ByCardAndFingerprint,
             ByCardAndPassword,
             ByOptic,
-            CardAndPassword,
             CardOrPassword,
             CngSequentialWithWiegandIn,
-            Password
+            Password,
+            CardAndPassword = ByCardAndPassword
         }
 
         private const int EntryTimeoutSeconds = 10;

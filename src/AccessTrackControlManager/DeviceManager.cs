@@ -171,6 +171,7 @@ namespace AccessTrackControlManager
                 keyboard.StartKeysListen();
               this._devicesKeyManagers.Add((object) allDevice.IdDevice, (object) keyboard);
             }
+            this._deviceList.Add((object) allDevice.IdDevice, (object) allDevice);
             this.RegisterEvents(allDevice, deviceType);
           }
           else if (allDevice.IsAdms)

@@ -125,8 +125,11 @@ namespace AccessTrackControlManager.Tests
             using (Harness h = new Harness())
             {
                 Terminal t = h.AddTerminal("ControlCardKimaldi", "ControlCardTarjoo", "authenticationType", "Password");
+                Terminal tarjoo = h.AddTerminal("ControlCardTarjoo", "ControlCardTarjoo", "authenticationType", "CardAndPassword");
                 Door(t.Id);
+                Door(tarjoo.Id, "d2");
                 Person("Employees", 5, t.Id);
+                Harness.Sql("INSERT INTO Cards (idCards, idEmployees, number) VALUES ('c', @p0, '1234')", Person("Employees", 6, tarjoo.Id));
                 AdminClient admin = Open(h, t);
 
                 foreach (string key in "5 enter 4 3 2 1 enter".Split(' '))
@@ -137,6 +140,14 @@ namespace AccessTrackControlManager.Tests
                     t.Send("key " + key);
                 Assert.Equal(Denied, admin.Receive<OnlineMoviments_SC>(m => m.Number == "-1").IdMovimentType);
                 t.Expect("relay 2 on " + t.Id);
+
+                // card + password on a Tarjoo board: the card, then only the password
+                foreach (string line in "card 1234|key 4|key 3|key 2|key 1|key enter|card 1234|key 9|key enter".Split('|'))
+                    tarjoo.Send(line);
+                Assert.Equal(Granted, admin.Receive<OnlineMoviments_SC>(m => m.Number == "6").IdMovimentType);
+                tarjoo.Expect("relay 1 on " + tarjoo.Id);
+                Assert.Equal(Denied, admin.Receive<OnlineMoviments_SC>(m => m.Number == "-1").IdMovimentType);
+                tarjoo.Expect("relay 2 on " + tarjoo.Id);
             }
         }
 
@@ -261,9 +272,9 @@ namespace AccessTrackControlManager.Tests
         }
 
         // Door 1 of the device: an entry, relay 1 opens it, relay 2 signals a denial.
-        private static void Door(string idDevice)
+        private static void Door(string idDevice, string idDoor = "d1")
         {
-            Harness.Sql("INSERT INTO Doors VALUES ('d1', @p0, 1, 'Porta', @p1, @p2, @p3)", idDevice, Oids.oidDoorMovimentTypeEntry, Oids.oidRelay1, Oids.oidRelay2);
+            Harness.Sql("INSERT INTO Doors VALUES (@p4, @p0, 1, 'Porta', @p1, @p2, @p3)", idDevice, Oids.oidDoorMovimentTypeEntry, Oids.oidRelay1, Oids.oidRelay2, idDoor);
         }
 
         private static string[] Column(string sql, params object[] args)
