@@ -474,10 +474,11 @@ namespace AccessTrackControlManager
 
                         String idDevRestTZ = objDevRestrictTz.GetFirstDeviceRestrictTimezone(dc.IdDevice);
 
-                        if (idDevRestTZ != "0" && idDevRestTZ != "-1")
+                        if (idDevRestTZ != "0" && idDevRestTZ != "-1" && idDevRestTZ != "00000000-0000-0000-0000-000000000000")
                         {
-                            objATZ.LoadAccessTimeZone(idDevRestTZ);
-                            userSchedules.Add(objATZ.NumberTimeZones);
+                            AccessTimeZone objDevRestATZ = new AccessTimeZone();
+                            objDevRestATZ.LoadAccessTimeZone(idDevRestTZ);
+                            userSchedules.Add(objDevRestATZ.NumberTimeZones);
                         }
                         else
                         {

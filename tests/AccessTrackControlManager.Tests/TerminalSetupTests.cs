@@ -61,10 +61,15 @@ namespace AccessTrackControlManager.Tests
                 string tz3 = Guid.NewGuid().ToString(), tz5 = Guid.NewGuid().ToString(), emp = Guid.NewGuid().ToString();
                 Harness.Sql("INSERT INTO TimeZones (idTimeZones, numberTimeZones, name) VALUES (@p0, 3, 'Dia'), (@p1, 5, 'Noite')", tz3, tz5);
                 Harness.Sql("INSERT INTO TimeZonesBlocks (idTimeZones, dayOfWeek, startHour, stopHour) VALUES (@p0, 1, '08:00', '18:00')", tz3);
-                Harness.Sql("INSERT INTO Employees (idEmployees, number, name) VALUES (@p0, 7, 'Ana')", emp);
+                string emp8 = Guid.NewGuid().ToString();
+                Harness.Sql("INSERT INTO Employees (idEmployees, number, name) VALUES (@p0, 7, 'Ana'), (@p1, 8, 'Rui')", emp, emp8);
+                Harness.Sql("INSERT INTO EmployeesTimeZones VALUES (@p0, @p1), (@p2, @p3)", emp, tz3, emp8, tz5);
                 Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
+                Terminal plain = h.AddTerminal("ZkIclock", "zkBiO");
+                Terminal clocking = h.AddTerminal("ZkIclock", "zkBiO", "timeTrackDevicesType", "IClocking");
                 h.Start();
-                t.Expect("time ");
+                foreach (Terminal each in new[] { t, plain, clocking })
+                    each.Expect("time ");
                 AdminClient admin = h.Admin();
 
                 admin.Command(CommandType.SetAccessTime, t.Id + "|08:00;12:00;13:00;18:00;19:00;20:00");
@@ -85,9 +90,21 @@ namespace AccessTrackControlManager.Tests
                 admin.Command(CommandType.SetDeviceTimeZone, t.Id + "|" + tz5);
                 t.Expect("usertz 7 5");
                 Acknowledged(admin, t.Id, "Horário atribuído ao terminal com sucesso");
+                // "0": each user gets its own time zone
+                ((DeviceConnection)h.AcTrack.Devs.AllDevices[t.Id]).SetUserInfo(8, "Rui", "", 0, true, "", true, "", "", "");
+                admin.Command(CommandType.SetDeviceTimeZone, t.Id + "|0");
+                Assert.Equal("usertz 7 3", t.Expect("usertz "));
+                Assert.Equal("usertz 8 5", t.Expect("usertz "));
                 Harness.Sql("INSERT INTO DevicesRestrictTimezones VALUES (@p0, @p1, @p2, '2024-01-01 00:00:00')", Guid.NewGuid().ToString(), t.Id, tz3);
                 admin.Command(CommandType.SetDeviceTimeZone, t.Id + "|" + tz5);
                 t.Expect("usertz 7 3");
+                t.Expect("usertz 8 3");
+
+                // SetUserTimeZone: the restricted terminal keeps its zone, the others get the requested one, an IClocking its three slots
+                admin.Command(CommandType.SetUserTimeZone, tz5 + "|" + emp8);
+                t.Expect("usertz 8 3");
+                plain.Expect("usertz 8 5");
+                clocking.Expect("usertz 8 13,14,15,1");
             }
         }
 

@@ -123,6 +123,7 @@ namespace AccessTrackControlManager
 
             foreach (DataRow drow in dtUsers.Rows)
             {
+                newTimezone = timezone;
 
                 int enrollNumber = Convert.ToInt32(drow["dwEnrollNumber"]);
 
@@ -131,7 +132,7 @@ namespace AccessTrackControlManager
                 if (dtSelEmp != null && dtSelEmp.Rows.Count > 0)
                 {
                     string idEmployee = dtSelEmp.Rows[0]["idEmployees"].ToString();
-                    if (newTimezone == "0" && newTimezone == "-1")
+                    if (newTimezone == "0" || newTimezone == "-1")
                     {
                         DataTable dtVerify = emp.DB_GetEmployeeTimeZone(idEmployee);
 
