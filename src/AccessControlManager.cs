@@ -785,17 +785,17 @@ namespace AccessTrackControlManager
                             }
                             else if (idCommandType == Oids.oidCommandsReadCard)
                             {
-                                string returnValue = _deviceManager.ReadCard(idDevice);
+                                observations = _deviceManager.ReadCard(idDevice);
                                 commandResult = 1;
                             }
                             else if (idCommandType == Oids.oidCommandsReadConfig)
                             {
-                                string returnValue = _deviceManager.ReadConfig(idDevice);
+                                observations = _deviceManager.ReadConfig(idDevice);
                                 commandResult = 1;
                             }
                             else if (idCommandType == Oids.oidCommandsReadSystemInfo)
                             {
-                                string returnValue = _deviceManager.ReadSystemInfo(idDevice);
+                                observations = _deviceManager.ReadSystemInfo(idDevice);
                                 commandResult = 1;
                             }
                             else if (idCommandType == Oids.oidCommandsSendUser)
@@ -823,11 +823,11 @@ namespace AccessTrackControlManager
                                         bool ret = false;
                                         if (privilege == 99) // visitor
                                         {
-                                            ret = _deviceManager.SetVisitorDevice(idDevice, number, hasFingerPrint, hasCard, hasFace, hasPalm, enable, privilege, doorsInBio, isVisitor);
+                                            ret = _deviceManager.SetVisitorDevice(idDevice, number, true, hasCard, hasFingerPrint, hasFace, enable, privilege, doorsInBio, hasPalm);
                                         }
                                         else
                                         {
-                                            ret = _deviceManager.SetUserDevice(idDevice, number, hasFingerPrint, hasCard, hasFace, hasPalm, enable, privilege, doorsInBio, isVisitor, userCamMode, userFaceMode, userMulticardMode, userPalmMode, userIndentificationMode);
+                                            ret = _deviceManager.SetUserDevice(idDevice, number, true, hasCard, hasFingerPrint, hasFace, enable, privilege, doorsInBio, hasPalm, true, true, true, true, true);
                                         }
 
                                         if (ret)

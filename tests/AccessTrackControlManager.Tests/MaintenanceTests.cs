@@ -106,9 +106,11 @@ namespace AccessTrackControlManager.Tests
                 Terminal zk = h.AddTerminal("ZkIclock", "zkBiO"), inbio = h.AddTerminal("inbio5", "zkInbio"), plus = h.AddTerminal("InbioPlus", "zkInbio");
                 string employee = Employee(7, "777");
                 Harness.Sql("INSERT INTO TimeZones VALUES ('tz', 3, 'Dia'); INSERT INTO TimeZonesBlocks VALUES ('tz', 1, '08:00', '18:00')");
+                Harness.Sql("INSERT INTO FingerPrints (idFingerPrints, idEmployees, idFingerPrintType, fingerIndex, tmpData, tmpLength) VALUES ('f', @p0, @p1, 3, 'AQIDBA==', 8)",
+                    employee, Oids.oidFingerPrintTypeZK);
                 var rows = new (Terminal Terminal, string Type, string Command, string Line)[]
                 {
-                    (zk, "Connect", "", null), (zk, "SendUser", "7|false|true|false|false|true|0|0|false", "user 7 0 1 777 "),
+                    (zk, "Connect", "", null), (zk, "SendUser", "7|true|false|false|false|true|0|0|false", "finger 7 3 8"),
                     (zk, "SetDeviceSchedule", "tz", "usertz 7 3"), (zk, "SetUserSchedule", "tz|" + employee, "usertz 7 "),
                     (zk, "SetSchedule", "tz", "timezone 3 Sunday= Monday=08:00-18:00 "),
                     (zk, "SetAccessTime", "08:00;12:00;13:00;17:00;18:00;20:00", "period 08:00-12:00 13:00-17:00 18:00-20:00"),
@@ -129,6 +131,8 @@ namespace AccessTrackControlManager.Tests
                 foreach (var row in rows.Where(r => r.Line != null))
                 {
                     row.Terminal.Expect(row.Line);
+                    if (row.Line.StartsWith("finger")) // the link row, until DeleteUsers removes it
+                        Assert.Equal(1L, Value("SELECT hasFingerPrint FROM EmployeesDevices WHERE idEmployees = @p0", employee));
                     if (row.Line == "readcard" || row.Line.StartsWith("enroll")) row.Terminal.Send(row.Line == "readcard" ? "card 555" : "template QUJD");
                 }
                 Assert.True(run.Wait(30000), "CheckCommands did not end");
@@ -136,6 +140,7 @@ namespace AccessTrackControlManager.Tests
                 Assert.Empty(Harness.Query("SELECT idCommandsDevicesType FROM CommandsDevices WHERE executedAt IS NULL OR result IS NOT 1")
                     .Rows.Cast<DataRow>().Select(r => names[r[0].ToString()]));
                 Assert.Equal("Terminal já se encontra conectado", Value("SELECT resultDescription FROM CommandsDevices WHERE idCommandsDevicesType = @p0", Oids.oidCommandsConnect));
+                Assert.Equal("555", Value("SELECT observations FROM CommandsDevices WHERE idCommandsDevicesType = @p0", Oids.oidCommandsReadCard));
                 Assert.False(((DeviceConnection)h.AcTrack.Devs.AllDevices[zk.Id]).Connected);
             }
         }
