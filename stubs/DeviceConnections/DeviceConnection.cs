@@ -116,7 +116,7 @@ namespace DeviceConnections
             string family = Text(row, "devicesType") + Text(row, "timeTrackDevicesType") + Text(row, "deviceType");
             if (SupremaMode == 1 || family.Contains("Suprema") || family.Contains("BioStation"))
                 _supremaServer = SupremaServer.Server.Instance;
-            _virdiServer = VirdiServer.Server.Instance;
+            _virdiServer = new VirdiServer.Server();
             _users = NewTable("users", ("dwEnrollNumber", typeof(string)), ("name", typeof(string)), ("password", typeof(string)), ("privilege", typeof(int)),
                 ("enabled", typeof(bool)), ("card", typeof(string)), ("fingers", typeof(DataTable)), ("hasAccess", typeof(bool)),
                 ("customID", typeof(int)), ("faces", typeof(DataTable)), ("palm", typeof(DataTable)));
@@ -613,7 +613,7 @@ namespace DeviceConnections
                         break;
                     case "virdi":
                         AddLog(int.Parse(p[1]), 1, 0, "-1", DateTime.Now);
-                        VirdiServer.Server.Instance.Raise(new VirdiServer.LogEventArgs { UserID = int.Parse(p[1]), TerminalID = _number, MovementDate = DateTime.Now });
+                        _virdiServer.Raise(new VirdiServer.LogEventArgs { UserID = int.Parse(p[1]), TerminalID = _number, MovementDate = DateTime.Now });
                         break;
                     case "card":
                         Answer("card", p[1]);

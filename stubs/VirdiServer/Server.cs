@@ -1,13 +1,11 @@
-// Stand-in for the Virdi UNIS server SDK: one object per process, raising the log events of every terminal.
+// Stand-in for the Virdi UNIS server SDK: one object per terminal, raising that terminal's log events.
 namespace VirdiServer
 {
     public class Server
     {
-        internal static readonly Server Instance = new Server();
-
         public event LogEventHandler OnLogEvent;
 
-        private Server()
+        internal Server()
         {
         }
 

@@ -78,6 +78,7 @@ namespace AccessTrackControlManager.Tests
             using (Harness h = new Harness())
             {
                 Terminal virdi = h.AddTerminal("Biometrico1FVV_Virdi", "HikVisionFace", "number", 3);
+                h.AddTerminal("Biometrico1FVV_Virdi", "HikVisionFace", "number", 4); // each terminal has its own Virdi server
                 Terminal anviz = h.AddTerminal("Undefined", "AnvizReaderBio", "anvizId", "A1");
                 Person("Employees", 5, virdi.Id);
                 Person("Employees", 6, anviz.Id);
@@ -87,9 +88,10 @@ namespace AccessTrackControlManager.Tests
                 Assert.Equal(Granted, admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").IdMovimentType);
                 virdi.Expect("relay 0 on " + virdi.Id);
                 anviz.Send("anviz 6");
-                Assert.Equal(Granted, admin.Receive<OnlineMoviments_SC>(m => m.Number == "6").IdMovimentType);
+                OnlineMoviments_SC next = admin.Receive<OnlineMoviments_SC>(); // the Virdi event came once: the next movement is the Anviz one
+                Assert.Equal(new[] { Granted, "6" }, new[] { next.IdMovimentType, next.Number });
                 anviz.Expect("relay 0 on " + anviz.Id);
-                Assert.Equal(2, Harness.Query("SELECT 1 FROM EmployeeMoviments WHERE movimentType = @p0", Granted).Rows.Count);
+                Assert.Equal(new[] { Granted, Granted }, Column("SELECT movimentType FROM EmployeeMoviments"));
             }
         }
 
@@ -241,10 +243,9 @@ namespace AccessTrackControlManager.Tests
         // Starts the program; returns an admin client the server knows, once the terminal is connected.
         private static AdminClient Open(Harness h, Terminal t)
         {
-            // The Suprema and Virdi servers are one object per process: drop the handlers of earlier tests' programs.
-            foreach (Type server in new[] { typeof(SupremaServer.Server), typeof(VirdiServer.Server) })
-                server.GetField("OnLogEvent", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .SetValue(server.GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), null);
+            // The Suprema server is one object per process: drop the handlers of earlier tests' programs.
+            typeof(SupremaServer.Server).GetField("OnLogEvent", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(typeof(SupremaServer.Server).GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), null);
             h.Start();
             AdminClient admin = h.Admin();
             admin.Command(CommandType.GetStatusDevice, t.Id);
