@@ -280,17 +280,25 @@ namespace DeviceConnections
             Write("face " + enrollNumber + " " + faceIndex + " " + templateLength, () => SetTemplate((DataTable)User(enrollNumber)["faces"], faceIndex, 0, template));
         }
 
+        // True when the terminal held that user (that finger, for a backup number 0-9) and deleted it.
         public bool DeleteEnrollData(int enrollNumber, int backupNumber)
         {
+            bool held = false;
             return Write("deluser " + enrollNumber + " " + backupNumber, () =>
             {
                 DataRow user = _users.Rows.Find(enrollNumber.ToString());
                 // Backup numbers 0-9 are one finger; the others remove the whole user.
                 if (user != null && backupNumber < 10)
+                {
+                    held = ((DataTable)user["fingers"]).Select().Any(r => (int)r[0] == backupNumber);
                     SetTemplate((DataTable)user["fingers"], backupNumber, 0, null);
+                }
                 else if (user != null)
+                {
                     _users.Rows.Remove(user);
-            });
+                    held = true;
+                }
+            }) && held;
         }
 
         public bool ClearAdministrators()

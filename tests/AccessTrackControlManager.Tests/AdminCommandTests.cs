@@ -190,6 +190,8 @@ namespace AccessTrackControlManager.Tests
                     Assert.True(deleted.EnrollNumber == number && deleted.Success && deleted.Last);
                 }
                 Assert.Equal(0, Count("EmployeesDevices", t.Id) + Count("VisitorsDevices", t.Id));
+                admin.Command(CommandType.DeleteUsers, t.Id + ";5"); // no longer on the terminal
+                Assert.False(admin.Receive<UserDeletedFromTerminal_SC>().Success);
 
                 admin.Command(CommandType.DeleteAdmin, t.Id);
                 t.Expect("clearadmins");

@@ -235,7 +235,7 @@ namespace AccessTrackControlManager.Tests
                 Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
                 string adms = Guid.NewGuid().ToString();
                 Harness.AddDevice(adms, "ZkIclock", "zkBiO", Harness.FreePort(), "isAdms", 1);
-                Employee(8, "808"); Employee(9, "909", enable: 0);
+                Employee(8, "808"); Employee(9, "909", enable: 0); Employee(10, "1010", deleted: 1);
                 Harness.Sql("INSERT INTO VisitorsPrintTickets (idVisitorsPrintTickets, ticketNumber, datePrint) VALUES ('old', '1', @p0), ('new', '2', @p1)",
                     DateTime.Now.AddDays(-1), DateTime.Now);
                 h.Start();
