@@ -98,6 +98,7 @@ namespace AccessTrackControlManager
             _tcpManager.StopTCPServer();
             _tcpManager = new TCP_MessagesManager(_tcpPort, this);
             _tcpManager.DeviceManager = _deviceManager;
+            _deviceManager.TCP_Manager = _tcpManager;
         }
 
         public void ReconnectDevices()
@@ -105,6 +106,7 @@ namespace AccessTrackControlManager
             _deviceManager.DisconnectAllDevices();
             _deviceManager = new DeviceManager(_acTrack);
             _deviceManager.TCP_Manager = _tcpManager;
+            _tcpManager.DeviceManager = _deviceManager;
         }
 
         public void destroyAndBuild()

@@ -268,6 +268,8 @@ namespace AccessTrackControlManager.Tests
                 h.Acm.ReconnectTCPServer();
                 AdminClient admin = h.Admin();
                 Assert.True(Online(admin, t.Id));
+                t.Send("verify 7"); // the terminal's events reach the new server's clients
+                Assert.Equal("7", admin.Receive<OnlineMoviments_SC>().Number);
                 h.Acm.ReconnectDevices(); // the terminals are disconnected, then connected again
                 Assert.True(Online(admin, t.Id));
                 h.Acm.destroyAndBuild();
