@@ -54,10 +54,10 @@ namespace KimaldiKeyboardManager
 
         public string DefaultLCDMessage { get; private set; }
 
-        // In these modes the card comes apart and the keypad only gives its password.
+        // In this mode (CardAndPassword is the same value) the card comes apart and the keypad only gives its password.
         private bool IsPasswordOnly
         {
-            get { return AutType == AutenticationType.CardAndPassword || AutType == AutenticationType.ByCardAndPassword; }
+            get { return AutType == AutenticationType.ByCardAndPassword; }
         }
 
         public void StartKeysListen()

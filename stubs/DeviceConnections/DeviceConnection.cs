@@ -289,10 +289,7 @@ namespace DeviceConnections
                 DataRow user = _users.Rows.Find(enrollNumber.ToString());
                 // Backup numbers 0-9 are one finger; the others remove the whole user.
                 if (user != null && backupNumber < 10)
-                {
-                    held = ((DataTable)user["fingers"]).Select().Any(r => (int)r[0] == backupNumber);
-                    SetTemplate((DataTable)user["fingers"], backupNumber, 0, null);
-                }
+                    held = SetTemplate((DataTable)user["fingers"], backupNumber, 0, null);
                 else if (user != null)
                 {
                     _users.Rows.Remove(user);
@@ -749,12 +746,15 @@ namespace DeviceConnections
             return NewTable(kind, (kind + "Index", typeof(int)), ("flag", typeof(int)), ("tmpData", typeof(string)), ("tmpLength", typeof(int)));
         }
 
-        private static void SetTemplate(DataTable templates, int index, int flag, string data)
+        // Replaces (or, with no data, removes) the template at that index; true when there was one.
+        private static bool SetTemplate(DataTable templates, int index, int flag, string data)
         {
-            foreach (DataRow row in templates.Select().Where(r => (int)r[0] == index))
+            DataRow[] old = templates.Select().Where(r => (int)r[0] == index).ToArray();
+            foreach (DataRow row in old)
                 templates.Rows.Remove(row);
             if (data != null)
                 templates.Rows.Add(index, flag, data, data.Length);
+            return old.Length > 0;
         }
 
         private static string UserLine(int enrollNumber, int privilege, bool enabled, string card, string name)
