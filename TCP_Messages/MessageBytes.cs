@@ -3,7 +3,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 
 namespace TCP_Messages
 {
-    // A message's bytes: one type byte, then the object serialized with BinaryFormatter.
+    // A message's bytes: one type byte, then the object serialized with BinaryFormatter (read back through MessageBinder).
     internal static class MessageBytes
     {
         public static byte[] ToBytes(byte type, object message)
@@ -19,7 +19,7 @@ namespace TCP_Messages
         public static T FromBytes<T>(byte[] data)
         {
             using (MemoryStream stream = new MemoryStream(data, 1, data.Length - 1))
-                return (T)new BinaryFormatter().Deserialize(stream);
+                return (T)new BinaryFormatter { Binder = new MessageBinder() }.Deserialize(stream);
         }
     }
 }

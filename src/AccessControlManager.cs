@@ -33,7 +33,7 @@ namespace AccessTrackControlManager
 
             //inicia o timer de tarefas diárias
             taskTimer = new Timer();
-            taskTimer.Interval = 60000;
+            taskTimer.Interval = 30000;
             taskTimer.Tick += new EventHandler(taskTimer_Tick);
             taskTimer.Enabled = true;
         }
@@ -1514,10 +1514,18 @@ namespace AccessTrackControlManager
                             string idDevice = dt.Rows[i]["idDevices"].ToString();
 
                             string command = dt.Rows[i]["command"].ToString();
-                            int idAlreadyRead = Convert.ToInt32(command);
-                            _deviceManager.GrantAccessDevice(idDevice, idAlreadyRead);
+                            try
+                            {
+                                int idAlreadyRead = Convert.ToInt32(command);
+                                _deviceManager.GrantAccessDevice(idDevice, idAlreadyRead);
 
-                            tb.UpdateCommand(idCommand, 1, "", "");
+                                tb.UpdateCommand(idCommand, 1, "", "");
+                            }
+                            catch (Exception ex)
+                            {
+                                AccessUtils.AccessUtils.Log.Error("CheckGrant " + ex);
+                                tb.UpdateCommand(idCommand, 0, "", "");
+                            }
                         }
                     }
                 }

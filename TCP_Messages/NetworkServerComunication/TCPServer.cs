@@ -20,6 +20,9 @@ namespace NetworkServerComunication
         public event OnDisconnectDelegate OnDisconnect;
         public event OnErrorDelegate OnError;
 
+        // The longest frame a client may announce; a longer one ends that client.
+        private const int MaxFrameLength = 16 * 1024 * 1024;
+
         private TcpListener _listener;
         private readonly List<StateObject> _clients = new List<StateObject>();
 
@@ -135,6 +138,8 @@ namespace NetworkServerComunication
                     while (data.Length - pos >= 4)
                     {
                         int length = data[pos] | data[pos + 1] << 8 | data[pos + 2] << 16 | data[pos + 3] << 24;
+                        if (length > MaxFrameLength)
+                            throw new InvalidDataException("frame of " + length + " bytes");
                         if (data.Length - pos - 4 < length)
                             break;
                         byte[] message = new byte[length];

@@ -37,6 +37,7 @@ namespace AccessTrackControlManager
             }
             catch (Exception ex)
             {
+                AccessUtils.AccessUtils.Log.Error("StartTCPServer: " + ex.Message, ex);
             }
            
         }
@@ -753,6 +754,11 @@ namespace AccessTrackControlManager
                         _tpcServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
                         Thread.Sleep(10);
                     }
+                    else if (index == OfflineMoviments.Rows.Count)
+                    {
+                        OffMov = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
+                        _tpcServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
+                    }
                     index++;
                 }
 
@@ -857,6 +863,11 @@ namespace AccessTrackControlManager
                     AccessUtils.AccessUtils.Log.Debug("FCP: Employees does not exists or is not enabled in database, delete from devices");
                     AccessLogic.AccessEntities.Employees empl = new AccessLogic.AccessEntities.Employees();
                     empl.AddEmployeesToDelete(enrollNumber);
+                    if (lastUser)
+                    {
+                        DT = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
+                        _tpcServer.Send(adminUser.Socket, DT.GetByteListFromObject(devType));
+                    }
                 }
                 else
                 {

@@ -1,6 +1,8 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using AccessLogic.AccessDevices;
 using DeviceConnections;
 using TCP_Messages.ClientToServerMessages;
@@ -49,6 +51,15 @@ namespace AccessTrackControlManager.Tests
             for (int i = 0; i < rows.Length; i += 3)
                 users.Rows.Add(rows[i], rows[i + 1], true, true, true, false, true, rows[i + 2], 0);
             return new SendUsersMessage_CS { Users = users }.GetByteListFromObject();
+        }
+
+        // Sets the program's FCP flag in this process's configuration (App.config keeps it off), through Mono's config system.
+        private static void Fcp(bool on)
+        {
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            config.AppSettings.Settings.Remove("FCP");
+            if (on) config.AppSettings.Settings.Add("FCP", "true");
         }
 
         [Fact]
@@ -122,6 +133,21 @@ namespace AccessTrackControlManager.Tests
                 Assert.Equal(new[] { "Ana Silva", "Rui Costa", "" }, users.Select(u => u.Name));
                 Assert.Equal("12345", users[0].Card);
                 Assert.Equal(new[] { false, false, true }, users.Select(u => u.LastUser));
+
+                // FCP: the nameless last user is queued for deletion, and the list still ends with a last-flagged message
+                Fcp(true);
+                try
+                {
+                    admin.Command(CommandType.GetUsers, t.Id + ";0");
+                    users = Enumerable.Range(0, 3).Select(i => admin.Receive<UsersOnTerminal_SC>()).ToArray();
+                    Assert.Equal(new[] { 5, 6, -1 }, users.Select(u => u.EnrollNumber));
+                    Assert.Equal(new[] { false, false, true }, users.Select(u => u.LastUser));
+                    Assert.Equal(1, Harness.Query("SELECT number FROM EmployeesToDelete WHERE number = 9").Rows.Count);
+                }
+                finally
+                {
+                    Fcp(false);
+                }
             }
         }
 

@@ -182,6 +182,7 @@ namespace AccessTrackControlManager.Tests
             using (Harness h = new Harness())
             {
                 Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
+                string bad = Queue(t.Id, Oids.oidCommandsGrantAccess, "dois", 2); // a failed grant is closed, the next ones still run
                 string grant = Queue(t.Id, Oids.oidCommandsGrantAccess, "2", 2);
                 Queue(t.Id, Oids.oidCommandsSetClockTime, "");
                 string taken = Queue(t.Id, Oids.oidCommandsDeleteAllData, "");
@@ -194,6 +195,7 @@ namespace AccessTrackControlManager.Tests
                 h.Acm.CheckGrant();
                 t.Expect("relay 2 on " + t.Id);
                 Assert.Equal(1L, Value("SELECT result FROM CommandsDevices WHERE idCommandsDevices = @p0 AND executedAt IS NOT NULL", grant));
+                Assert.Equal(0L, Value("SELECT result FROM CommandsDevices WHERE idCommandsDevices = @p0 AND executedAt IS NOT NULL", bad));
                 h.Acm.CheckCommands();
                 h.Acm.CheckGrant();
                 h.Acm.CheckDevices();
