@@ -88,8 +88,16 @@ namespace AccessLogic
             if (!_schemaDone)
             {
                 string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql");
-                using (SqliteCommand cmd = new SqliteCommand(File.ReadAllText(schema), con))
-                    cmd.ExecuteNonQuery();
+                try
+                {
+                    using (SqliteCommand cmd = new SqliteCommand(File.ReadAllText(schema), con))
+                        cmd.ExecuteNonQuery();
+                }
+                catch
+                {
+                    con.Dispose();
+                    throw;
+                }
                 _schemaDone = true;
             }
             return con;

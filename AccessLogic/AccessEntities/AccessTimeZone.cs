@@ -23,7 +23,7 @@ namespace AccessLogic.AccessEntities
         /// <summary>The slot number of the time zone in the terminals.</summary>
         public int NumberTimeZones { get; private set; }
 
-        // An id that is not found leaves the object as it was.
+        // An id that is not found, or a database error, leaves the object as it was.
         public void LoadAccessTimeZone(string idTimeZone)
         {
             try
@@ -34,11 +34,12 @@ namespace AccessLogic.AccessEntities
                     AccessUtils.AccessUtils.Log.Warn("Time zone not found: " + idTimeZone);
                     return;
                 }
-                IdTimeZones = dt.Rows[0]["idTimeZones"].ToString();
-                NumberTimeZones = Convert.ToInt32(dt.Rows[0]["numberTimeZones"]);
-                _blocks = DataBase.Query(
+                DataTable blocks = DataBase.Query(
                     "SELECT dayOfWeek, startHour, stopHour FROM TimeZonesBlocks WHERE idTimeZones = @p0 ORDER BY dayOfWeek, startHour",
                     idTimeZone);
+                NumberTimeZones = Convert.ToInt32(dt.Rows[0]["numberTimeZones"]);
+                IdTimeZones = dt.Rows[0]["idTimeZones"].ToString();
+                _blocks = blocks;
             }
             catch (Exception ex)
             {
