@@ -129,7 +129,7 @@ namespace AccessTrackControlManager {
                                     ReadCard(idDevices);
                                 }
 
-                                actionAccessResult = "Entrada";
+                                actionAccessResult = direction == Oids.oidMovimentsDirectionExit ? "Saída" : "Entrada";
                             }
                         }
                         else {
@@ -206,7 +206,10 @@ namespace AccessTrackControlManager {
                     DataTable visitors = vis.GetVisitorFromNumber(e.EnrollNumber, false);
 
                     if (visitors != null && visitors.Rows.Count > 0) {
+                        string movementType = Oids.oidMovimentsTypeAccessGranted;
+
                         if (e.VerifyMethod == 109 || e.VerifyMethod == 111 || e.VerifyMethod == 120) {
+                            movementType = Oids.oidMovimentsTypeAccessDenied;
                             AccessUtils.AccessUtils.Log.Debug("Denied access: Check if device is right.");
                             Schedules schedules = new Schedules();
                             DataTable dtSc = schedules.GetTimeZonesVisitorsSchedulesDate(visitors.Rows[0]["idVisitors"].ToString(), idDevices, DateTime.Now);
@@ -231,6 +234,7 @@ namespace AccessTrackControlManager {
                                             if (DateTime.Now > startH && DateTime.Now < endH) {
                                                 AccessUtils.AccessUtils.Log.Debug("Device wrong, visitor has schedule, open door");
                                                 GrantAccessDevice(idDevices, 0);
+                                                movementType = Oids.oidMovimentsTypeAccessGranted;
                                             }
                                             else {
                                                 AccessUtils.AccessUtils.Log.Debug("Device right, visitor does not have schedule");
@@ -241,7 +245,7 @@ namespace AccessTrackControlManager {
                             }
                         }
 
-                        VisitorMoviments empMov = new VisitorMoviments(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate, Oids.oidMovimentsTypeAccessGranted, idDevices, String.Empty, false, "", new Doors(), Oids.oidMovimentsDirectionEntry, "", -1);
+                        VisitorMoviments empMov = new VisitorMoviments(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate, movementType, idDevices, String.Empty, false, "", new Doors(), Oids.oidMovimentsDirectionEntry, "", -1);
                         empMov.AddMovimentsVisitorLogs(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate, e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, 0, idDevices, Oids.oidDoors, Oids.oidDoorMovimentTypeEntry, "");
                         empMov.AddMoveDB(false);
                     }

@@ -57,7 +57,7 @@ namespace AccessTrackControlManager.Tests
                 Assert.Equal("Entrada", admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").MovementType);
                 Thread.Sleep(1100); // the next event in a new second, beyond timeBetweenMovs
                 t.Send("suprema 5 2");
-                admin.Receive<OnlineMoviments_SC>(m => m.Number == "5");
+                Assert.Equal("Saída", admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").MovementType);
                 Assert.Equal(new[] { Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork },
                     Column("SELECT movimentType FROM EmployeeMoviments ORDER BY date"));
 
@@ -69,6 +69,11 @@ namespace AccessTrackControlManager.Tests
                 Assert.Equal("Acesso Permitido", admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").MovementType);
                 t.Expect("relay 0 on " + t.Id);
                 Assert.Equal(Granted, Column("SELECT movimentType FROM EmployeeMoviments ORDER BY date DESC")[0]);
+                // A visitor's face failure without a schedule there is stored as denied.
+                Person("Visitors", 7);
+                t.Send("suprema 7 2 109");
+                admin.Receive<OnlineMoviments_SC>(m => m.Number == "7");
+                Assert.Equal(new[] { Denied }, Column("SELECT movimentType FROM VisitorMoviments"));
             }
         }
 
