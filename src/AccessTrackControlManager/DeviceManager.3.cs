@@ -87,7 +87,7 @@ namespace AccessTrackControlManager
                     fingerPrints = new DataTable();
                 }
                 var faces = new Faces();
-                var dtFaces = new DataTable();
+                var dtFaces = faces.GetEmployeeFace(idVisitors);
                 bool tryResult = connection.RefreshData();
                 AccessUtils.AccessUtils.Log.Debug("send visitor: " + enrollNumber);
                 String startDate = "";
@@ -107,6 +107,8 @@ namespace AccessTrackControlManager
                             Groups visGroup = (Groups)visitors.Groups.ListVisitorsGroups[i];
                             dtVisSchedules = visSchedules.GetTimeZonesGroupsSchedulesDate(visGroup.IdGroups, connection.IdDevice,
                             DateTime.Now);
+                            if (dtVisSchedules != null && dtVisSchedules.Rows.Count > 0)
+                                break;
                         }
                     }
                 }

@@ -158,6 +158,32 @@ namespace AccessTrackControlManager.Tests
             }
         }
 
+        [Fact]
+        public void SendUsersGivesAVisitorTheDatesOfTheGroupScheduledThereAndTheFace() // T4 for a visitor in two groups
+        {
+            using (Harness h = new Harness())
+            {
+                Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
+                string vis = Person("Visitors", 7);
+                Schedule("Groups", "g1", t.Id, DateTime.Now, "00:00", "23:59");
+                Schedule("Groups", "g2", "elsewhere", DateTime.Now, "00:00", "23:59");
+                Harness.Sql("INSERT INTO VisitorsGroups VALUES (@p0, 'g1'), (@p0, 'g2'); " +
+                    "INSERT INTO Faces (idFaces, idOwner, faceIndex, tmpData, tmpLength) VALUES ('f', @p0, 50, 'RkFDRQ==', 8)", vis);
+                AdminClient admin = Open(h, t);
+                DataTable users = new DataTable("users");
+                foreach (string c in "deviceId enrollNumber hasPassword hasCard hasFingerPrint hasFace hasAccess previlege doorsInBio".Split(' '))
+                    users.Columns.Add(c);
+                users.Rows.Add(t.Id, 7, true, true, true, true, true, 99, 0);
+                admin.Send(new SendUsersMessage_CS { Users = users }.GetByteListFromObject());
+
+                Assert.True(admin.Receive<UserSavedInTerminal_SC>().Success);
+                t.Expect("face 7 50 8");
+                string dates;
+                ((DeviceConnections.DeviceConnection)h.AcTrack.Devs.AllDevices[t.Id]).InbioData(0, "user", "Pin,StartTime,EndTime", "", "", out dates);
+                Assert.Contains("7," + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "," + DateTime.Today.AddDays(1).ToString("yyyyMMdd"), dates);
+            }
+        }
+
         // Employees.HasEmployeeAccess on Wednesday 2030-01-16, the employee's schedule there 09:00-11:00, tolerances 2 and 5 minutes.
         [Theory]
         [InlineData("", null)]
