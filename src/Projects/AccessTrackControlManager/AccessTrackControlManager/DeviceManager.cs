@@ -79,7 +79,7 @@ namespace AccessTrackControlManager
                         }
                         long lastValue = Convert.ToInt64(barcodeValue);
                         lastValue++;
-                        barcodeValue = lastValue.ToString();
+                        barcodeValue = lastValue.ToString().PadLeft(12, '0');
                     }
                     else
                     {
@@ -270,103 +270,110 @@ namespace AccessTrackControlManager
 
         private void _device_OnInbioReaderSchedule(object state)
         {
-            foreach (string deviceKey in _acTrack.Devs.AllDevices.Keys)
+            try
             {
-                DeviceConnection device = (DeviceConnection)_acTrack.Devs.AllDevices[deviceKey];
-                if (!device.Enable)
+                foreach (string deviceKey in _acTrack.Devs.AllDevices.Keys)
                 {
-                    continue;
-                }
-
-
-                if (!(device.DeviceType == DeviceConnection.DevicesType.PXN_460I || device.DeviceType == DeviceConnection.DevicesType.PXN_550 || device.DeviceType == DeviceConnection.DevicesType.PN_RU3000))
-                {
-                    continue;
-                }
-                Gates gates = new Gates();
-                DataTable gateTable = gates.GetGatesDetailsByDevice(device.IdDevice);
-                if (gateTable != null && gateTable.Rows.Count > 0)
-                {
-                    DataRow gateRow = gateTable.Rows[0];
-                    string deviceIdOpen = gateRow["idDeviceOpen"].ToString();
-                    string relayOpen = gateRow["relayOpen"].ToString();
-                    int relayOpenInt = 0;
-                    if (relayOpen == AccessUtils.Oids.oidRelay1)
+                    DeviceConnection device = (DeviceConnection)_acTrack.Devs.AllDevices[deviceKey];
+                    if (!device.Enable)
                     {
-                        relayOpenInt = 1;
-                    }
-                    else if (relayOpen == AccessUtils.Oids.oidRelay2)
-                    {
-                        relayOpenInt = 2;
-                    }
-                    else if (relayOpen == AccessUtils.Oids.oidRelay3)
-                    {
-                        relayOpenInt = 3;
-                    }
-                    else if (relayOpen == AccessUtils.Oids.oidRelay4)
-                    {
-                        relayOpenInt = 4;
-                    }
-                    string deviceIdClose = gateRow["idDeviceClose"].ToString();
-                    string relayClose = gateRow["relayClose"].ToString();
-
-                    bool openHolidays = Convert.ToBoolean(gateRow["openHolidays"]);
-
-                    DateTime lastOpen = DateTime.Now.AddDays(-1);
-                    try
-                    {
-                        lastOpen = Convert.ToDateTime(gateRow["lastOpen"]);
-                    }
-                    catch
-                    {
-                        lastOpen = DateTime.Now.AddDays(-1);
-                    }
-                    DateTime lastClose = DateTime.Now.AddDays(-1);
-                    try
-                    {
-                        lastClose = Convert.ToDateTime(gateRow["lastClose"]);
-                    }
-                    catch
-                    {
-                        lastClose = DateTime.Now.AddDays(-1);
-                    }
-
-                    int openTime = Convert.ToInt32(gateRow["openTime"]);
-
-                    DateTime openGateDate = DateTime.Now;
-                    DateTime closeGateDate = DateTime.Now;
-                    bool hasSchedule = false;
-
-                    bool needToSchedule = checkIfNeedToProcessSchedule(gateRow, out openGateDate, out closeGateDate, out hasSchedule);
-
-                    bool needToOpenDefault = true;
-
-                    if (needToSchedule)
-                    {
-                        needToOpenDefault = false;
-                        gates.UpdateGatesLastOpen(gateRow["idGates"].ToString(), DateTime.Now);
-                        DeviceConnection deviceToOpen = (DeviceConnection)_deviceList[deviceIdOpen];
-                        _acTrack.Devs.GrantAccess(deviceIdOpen, deviceToOpen, relayOpenInt, 35);
+                        continue;
                     }
 
 
-                    if (!needToSchedule && hasSchedule)
+                    if (!(device.DeviceType == DeviceConnection.DevicesType.PXN_460I || device.DeviceType == DeviceConnection.DevicesType.PXN_550 || device.DeviceType == DeviceConnection.DevicesType.PN_RU3000))
                     {
-                        if (lastOpen.AddSeconds(openTime) < DateTime.Now && lastClose < closeGateDate && lastClose < lastOpen)
+                        continue;
+                    }
+                    Gates gates = new Gates();
+                    DataTable gateTable = gates.GetGatesDetailsByDevice(device.IdDevice);
+                    if (gateTable != null && gateTable.Rows.Count > 0)
+                    {
+                        DataRow gateRow = gateTable.Rows[0];
+                        string deviceIdOpen = gateRow["idDeviceOpen"].ToString();
+                        string relayOpen = gateRow["relayOpen"].ToString();
+                        int relayOpenInt = 0;
+                        if (relayOpen == AccessUtils.Oids.oidRelay1)
                         {
-                            gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
+                            relayOpenInt = 1;
+                        }
+                        else if (relayOpen == AccessUtils.Oids.oidRelay2)
+                        {
+                            relayOpenInt = 2;
+                        }
+                        else if (relayOpen == AccessUtils.Oids.oidRelay3)
+                        {
+                            relayOpenInt = 3;
+                        }
+                        else if (relayOpen == AccessUtils.Oids.oidRelay4)
+                        {
+                            relayOpenInt = 4;
+                        }
+                        string deviceIdClose = gateRow["idDeviceClose"].ToString();
+                        string relayClose = gateRow["relayClose"].ToString();
+
+                        bool openHolidays = Convert.ToBoolean(gateRow["openHolidays"]);
+
+                        DateTime lastOpen = DateTime.Now.AddDays(-1);
+                        try
+                        {
+                            lastOpen = Convert.ToDateTime(gateRow["lastOpen"]);
+                        }
+                        catch
+                        {
+                            lastOpen = DateTime.Now.AddDays(-1);
+                        }
+                        DateTime lastClose = DateTime.Now.AddDays(-1);
+                        try
+                        {
+                            lastClose = Convert.ToDateTime(gateRow["lastClose"]);
+                        }
+                        catch
+                        {
+                            lastClose = DateTime.Now.AddDays(-1);
+                        }
+
+                        int openTime = Convert.ToInt32(gateRow["openTime"]);
+
+                        DateTime openGateDate = DateTime.Now;
+                        DateTime closeGateDate = DateTime.Now;
+                        bool hasSchedule = false;
+
+                        bool needToSchedule = checkIfNeedToProcessSchedule(gateRow, out openGateDate, out closeGateDate, out hasSchedule);
+
+                        bool needToOpenDefault = true;
+
+                        if (needToSchedule)
+                        {
+                            needToOpenDefault = false;
+                            gates.UpdateGatesLastOpen(gateRow["idGates"].ToString(), DateTime.Now);
+                            DeviceConnection deviceToOpen = (DeviceConnection)_deviceList[deviceIdOpen];
+                            _acTrack.Devs.GrantAccess(deviceIdOpen, deviceToOpen, relayOpenInt, 35);
+                        }
+
+
+                        if (!needToSchedule && hasSchedule)
+                        {
+                            if (lastOpen.AddSeconds(openTime) < DateTime.Now && lastClose < closeGateDate && lastClose < lastOpen)
+                            {
+                                gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
+                            }
+                        }
+
+
+                        if (needToOpenDefault)
+                        {
+                            if (lastOpen.AddSeconds(openTime) < DateTime.Now && lastClose < lastOpen)
+                            {
+                                gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
+                            }
                         }
                     }
-
-
-                    if (needToOpenDefault)
-                    {
-                        if (lastOpen.AddSeconds(openTime) < DateTime.Now && lastClose < lastOpen)
-                        {
-                            gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
-                        }
-                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                AccessUtils.AccessUtils.Log.Error("Error process schedule Inbio reader", ex);
             }
         }
 
