@@ -57,7 +57,7 @@ namespace AccessTrackControlManager.Tests
                 Assert.Equal("Entrada", admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").MovementType);
                 Thread.Sleep(1100); // the next event in a new second, beyond timeBetweenMovs
                 t.Send("suprema 5 2");
-                admin.Receive<OnlineMoviments_SC>(m => m.Number == "5");
+                Assert.Equal("Saída", admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").MovementType);
                 Assert.Equal(new[] { Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork },
                     Column("SELECT movimentType FROM EmployeeMoviments ORDER BY date"));
 
@@ -69,6 +69,11 @@ namespace AccessTrackControlManager.Tests
                 Assert.Equal("Acesso Permitido", admin.Receive<OnlineMoviments_SC>(m => m.Number == "5").MovementType);
                 t.Expect("relay 0 on " + t.Id);
                 Assert.Equal(Granted, Column("SELECT movimentType FROM EmployeeMoviments ORDER BY date DESC")[0]);
+                // A visitor's face failure without a schedule there is stored as denied.
+                Person("Visitors", 7);
+                t.Send("suprema 7 2 109");
+                admin.Receive<OnlineMoviments_SC>(m => m.Number == "7");
+                Assert.Equal(new[] { Denied }, Column("SELECT movimentType FROM VisitorMoviments"));
             }
         }
 
@@ -150,6 +155,32 @@ namespace AccessTrackControlManager.Tests
                 tarjoo.Expect("relay 1 on " + tarjoo.Id);
                 Assert.Equal(Denied, admin.Receive<OnlineMoviments_SC>(m => m.Number == "-1").IdMovimentType);
                 tarjoo.Expect("relay 2 on " + tarjoo.Id);
+            }
+        }
+
+        [Fact]
+        public void SendUsersGivesAVisitorTheDatesOfTheGroupScheduledThereAndTheFace() // T4 for a visitor in two groups
+        {
+            using (Harness h = new Harness())
+            {
+                Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
+                string vis = Person("Visitors", 7);
+                Schedule("Groups", "g1", t.Id, DateTime.Now, "00:00", "23:59");
+                Schedule("Groups", "g2", "elsewhere", DateTime.Now, "00:00", "23:59");
+                Harness.Sql("INSERT INTO VisitorsGroups VALUES (@p0, 'g1'), (@p0, 'g2'); " +
+                    "INSERT INTO Faces (idFaces, idOwner, faceIndex, tmpData, tmpLength) VALUES ('f', @p0, 50, 'RkFDRQ==', 8)", vis);
+                AdminClient admin = Open(h, t);
+                DataTable users = new DataTable("users");
+                foreach (string c in "deviceId enrollNumber hasPassword hasCard hasFingerPrint hasFace hasAccess previlege doorsInBio".Split(' '))
+                    users.Columns.Add(c);
+                users.Rows.Add(t.Id, 7, true, true, true, true, true, 99, 0);
+                admin.Send(new SendUsersMessage_CS { Users = users }.GetByteListFromObject());
+
+                Assert.True(admin.Receive<UserSavedInTerminal_SC>().Success);
+                t.Expect("face 7 50 8");
+                string dates;
+                ((DeviceConnections.DeviceConnection)h.AcTrack.Devs.AllDevices[t.Id]).InbioData(0, "user", "Pin,StartTime,EndTime", "", "", out dates);
+                Assert.Contains("7," + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "," + DateTime.Today.AddDays(1).ToString("yyyyMMdd"), dates);
             }
         }
 
