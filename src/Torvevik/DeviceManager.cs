@@ -35,7 +35,7 @@ namespace AccessTrackControlManager
             if (!objEmp.LoadEmployeeData(enrollNumber))
             {
                 objEmp.EmpMoviments = new EmployeeMoviments("2f890c23-f934-4b95-ad6d-8a7cbda52b22",
-                    movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate, Oids.oidMovimentsTypeAccessGranted,
+                    movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate, Oids.oidMovimentsTypeAccessDenied,
                     idDevice, String.Empty, false,
                     Moviments.GetMovInfoString(Moviments.MovInfoString.EMPLOYEE_IDENTIFY_FAILED), accessDoor,
                     accessDoor.DoorMovimentType, doorID, false, true, eventType, workCode);
@@ -341,7 +341,7 @@ namespace AccessTrackControlManager
 
                         String idDevRestTZ = objDevRestrictTz.GetFirstDeviceRestrictTimezone(dc.IdDevice);
 
-                        if (idDevRestTZ != "00000000-0000-0000-0000-000000000000")
+                        if (idDevRestTZ != "0" && idDevRestTZ != "-1" && idDevRestTZ != "00000000-0000-0000-0000-000000000000")
                         {
                            objATZ.LoadAccessTimeZone(idDevRestTZ);
                            userSchedules.Add(objATZ.NumberTimeZones);
@@ -365,6 +365,8 @@ namespace AccessTrackControlManager
                         {
                             dc.InitSDK();
                         }
+
+                        if (!dc.Connected) retval = false;
 
                         if (dc.Connected)
                         {
@@ -509,6 +511,8 @@ namespace AccessTrackControlManager
                         {
                             dc.InitSDK();
                         }
+
+                        if (!dc.Connected) retval = false;
 
                         if (dc.Connected)
                         {
@@ -698,6 +702,7 @@ namespace AccessTrackControlManager
                         DataRow[] dRows = dtMoveDB.Select(string.Format("dwDate > '{0}'", lastDate.ToString("yyyy-MM-dd HH:mm:ss")));
                                                      
                         int c = 0;
+                        bool batchFailed = false;
                         for (int i = 0; i < dRows.Length; i++)
                         {
                             if (Convert.ToDateTime(dRows[i]["dwDate"]) > lastDate)
@@ -732,7 +737,7 @@ namespace AccessTrackControlManager
 
                                 if (c == 100)
                                 {
-                                    objMov.ExecuteQueries(sSQLLine);
+                                    if (objMov.ExecuteQueries(sSQLLine) < 0) batchFailed = true;
                                     sSQLLine = "";
                                     c = 0;
                                 }
@@ -740,7 +745,7 @@ namespace AccessTrackControlManager
                         }
 
                         long res = objMov.ExecuteQueries(sSQLLine);
-                        if (!(res < 0))
+                        if (!(res < 0) && !batchFailed)
                         {
                             if (dc.DeleteMovimentsAfterImport) dc.ClearLog(false, DateTime.Now, DateTime.Now);
                         }

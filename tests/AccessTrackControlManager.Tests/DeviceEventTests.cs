@@ -235,6 +235,23 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
+        public void E1_UnidentifiedPeopleOnADeviceThatDecidesAccessAreShownDenied()
+        {
+            using (Harness h = new Harness())
+            {
+                Terminal t = h.AddTerminal("Multidesfechadura", "zkBiO", "processMoviments", 0);
+                Sql("INSERT INTO Visitors (idVisitors, number, name, enable) VALUES ('v', 12, 'V', 0)");
+                h.Start();
+                AdminClient admin = h.Admin();
+                t.Send("verify 12"); // an inactive visitor
+                OnlineMoviments_SC m = admin.Receive<OnlineMoviments_SC>();
+                Assert.Equal(new[] { "12", Denied }, new[] { m.Number, m.IdMovimentType });
+                t.Send("verify 99"); // nobody has that number
+                Assert.Equal(Denied, admin.Receive<OnlineMoviments_SC>().IdMovimentType);
+            }
+        }
+
+        [Fact]
         public void DenyPaths_VisitorEntryLimitAndFullParkingLot()
         {
             using (Harness h = new Harness())
@@ -263,6 +280,10 @@ namespace AccessTrackControlManager.Tests
                 k.Send("card 555 1");
                 m = admin.Receive<OnlineMoviments_SC>();
                 Assert.Equal(new[] { "10", Denied, Moviments.GetMovInfoString(Moviments.MovInfoString.AccessDenied) }, new[] { m.Number, m.IdMovimentType, m.Info });
+                Assert.False(k.Got("relay 1 on"));
+                Sql("INSERT INTO VisitorCardRequisition (idVisitorCardRequisition, idVisitors, cardNumber) VALUES ('r', @p0, '666')", Person("Visitors", 11, k.Id));
+                k.Send("card 666 1"); // a visitor at the full lot
+                Assert.NotEqual(Granted, admin.Receive<OnlineMoviments_SC>().IdMovimentType);
                 Assert.False(k.Got("relay 1 on"));
             }
         }

@@ -67,6 +67,8 @@ namespace AccessTrackControlManager.Tests
                 Terminal t = h.AddTerminal("ZkIclock", "zkBiO");
                 Terminal plain = h.AddTerminal("ZkIclock", "zkBiO");
                 Terminal clocking = h.AddTerminal("ZkIclock", "zkBiO", "timeTrackDevicesType", "IClocking");
+                string offline = Guid.NewGuid().ToString();
+                Harness.AddDevice(offline, "ZkIclock", "zkBiO", Harness.FreePort());
                 h.Start();
                 foreach (Terminal each in new[] { t, plain, clocking })
                     each.Expect("time ");
@@ -83,10 +85,12 @@ namespace AccessTrackControlManager.Tests
                 // No restricted time zone on the terminal: the user gets the number of its own time zone.
                 admin.Command(CommandType.SetUserTimeZone, tz3 + "|" + emp);
                 t.Expect("usertz 7 3");
-                Assert.True(admin.Receive<UserTimezoneStatus_SC>().Last); // every terminal updated
+                Assert.Equal(offline, admin.Receive<UserTimezoneStatus_SC>().User); // the terminal not connected is reported
+                Assert.True(admin.Receive<UserTimezoneStatus_SC>().Last);
 
                 // SetDeviceTimeZone rewrites the users stored in the terminal; a restricted time zone wins.
                 ((DeviceConnection)h.AcTrack.Devs.AllDevices[t.Id]).SetUserInfo(7, "Ana", "", 0, true, "", true, "", "", "");
+                Harness.Sql("INSERT INTO DevicesRestrictTimezones VALUES (@p0, @p1, '0', '2025-01-01 00:00:00')", Guid.NewGuid().ToString(), t.Id); // "0": no restriction
                 admin.Command(CommandType.SetDeviceTimeZone, t.Id + "|" + tz5);
                 t.Expect("usertz 7 5");
                 Acknowledged(admin, t.Id, "Horário atribuído ao terminal com sucesso");
@@ -161,6 +165,11 @@ namespace AccessTrackControlManager.Tests
                 admin.Command(CommandType.SetTerminalParameters, t.Id + "|true;false;true;op;info;base;bell;warn");
                 t.Expect("config True;False;True;op;info;base;bell;warn");
                 Acknowledged(admin, t.Id, "Configuração enviada com sucesso");
+                foreach (string wrong in new[] { "true;false", "sim;false;true;op;info;base;bell;warn" })
+                {
+                    admin.Command(CommandType.SetTerminalParameters, t.Id + "|" + wrong);
+                    Acknowledged(admin, t.Id, "Não foi possível alterar a configuração!");
+                }
                 admin.Command(CommandType.GetTerminalParameters, t.Id);
                 info = admin.Receive<ReadInfo_SC>();
                 Assert.Equal(1, info.Kind);

@@ -149,7 +149,7 @@ namespace AccessTrackControlManager
 
                         }
                     }
-                    alright = alright && SetUserScheduleInDevice(newTimezone, idEmployee, deviceID);
+                    alright = SetUserScheduleInDevice(newTimezone, idEmployee, deviceID) && alright;
                 }
             }
             return alright;
@@ -500,7 +500,7 @@ namespace AccessTrackControlManager
                 {
                     AccessUtils.AccessUtils.Log.Error("error SetSystemInfo: " + ex.Message, ex);
                 }
-                return true;
+                return false;
             }
             return false;
         }

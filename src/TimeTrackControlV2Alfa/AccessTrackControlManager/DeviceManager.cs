@@ -321,9 +321,9 @@ namespace AccessTrackControlManager
                     ParkingLots pl = new ParkingLots();
                     pl.LoadParkingLotsDataByDevice(idDevice);
 
-                    if (pl.ActualOcupation > pl.MaxCapacity)
+                    if (pl.ActualOcupation >= pl.MaxCapacity && accessDoor.DoorMovimentType != Oids.oidDoorMovimentTypeExit)
                     {
-                        AccessUtils.AccessUtils.Log.Debug("Parking Lot actual ocupation " + pl.ActualOcupation + " > " + pl.MaxCapacity);
+                        AccessUtils.AccessUtils.Log.Debug("Parking Lot actual ocupation " + pl.ActualOcupation + " >= " + pl.MaxCapacity);
                         visitorAccessDone = false;
                     }
                 }
@@ -552,7 +552,7 @@ namespace AccessTrackControlManager
                                                 date.Month,
                                                 date.Year,
                                                 date,
-                                                Oids.oidMovimentsTypeAccessGranted,
+                                                Oids.oidMovimentsTypeAccessDenied,
                                                 idDevice,
                                                 string.Empty,
                                                 false,

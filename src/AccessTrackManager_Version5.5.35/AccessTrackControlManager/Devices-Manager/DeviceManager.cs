@@ -34,7 +34,7 @@ namespace AccessTrackControlManager
 
                 UpdateDeviceLastCommunication(idDevice);
 
-                string lastLprIdLprInfo = "";
+                string lastLprIdLprInfo = "-1";
 
                 AccessEntities.Gates gates = new AccessEntities.Gates();
                 try
@@ -241,7 +241,7 @@ namespace AccessTrackControlManager
                                             _oEMoviments_SC = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC(
                                                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), dtV.Rows[0]["number"].ToString(), dtV.Rows[0]["name"].ToString(),
                                                 AccessEntities.Moviments.GetMovimentTypeStr(AccessUtils.Oids.oidMovimentsTypeAccessDenied), e.DeviceName, "",
-                                                AccessEntities.Moviments.GetMovimentDirectionStr(AccessUtils.Oids.oidMovimentsDirectionEntry),
+                                                AccessEntities.Moviments.GetMovimentDirectionStr(AccessUtils.Oids.oidMovimentsDirectionExit),
                                                 AccessEntities.Moviments.GetMovInfoString(AccessLogic.AccessEntities.Moviments.MovInfoString.MaxExitNumberReached), AccessUtils.Oids.oidMovimentsTypeAccessDenied.ToString(),
                                                 "");
                                             hasAccess = false;
