@@ -1,6 +1,6 @@
 -- AccessTrack database: CREATE TABLE IF NOT EXISTS only, so a new file works.
 
--- Part "core": parameters, system audit, translated texts.
+-- Parameters, system audit, translated texts.
 
 -- One row. idUsers: the application user the server acts as; language: the language of Resources texts;
 -- defaultLCDMessage: the text keypad terminals show when idle. Times in minutes, timeBetweenMovs in seconds.
@@ -38,7 +38,7 @@ CREATE TABLE IF NOT EXISTS Resources (
     PRIMARY KEY (language, resourceKey)
 );
 
--- Part "devices": devices, doors, device configurations and the person↔device links.
+-- Devices, doors, device configurations and the person↔device links.
 
 -- devicesType / timeTrackDevicesType: DeviceConnection.DevicesType / TimeTrackDevicesType member names;
 -- deviceType: Devices.DeviceType member name; type: device-type oid (Oids.oidDevicesType*);
@@ -383,7 +383,7 @@ CREATE TABLE IF NOT EXISTS VisitorsAssociations (
     idVisitorsUnder TEXT NOT NULL
 );
 
--- Movements, raw device logs, time zones and schedules (part "movements").
+-- Movements, raw device logs, time zones and schedules.
 
 CREATE TABLE IF NOT EXISTS EmployeeMoviments (
     idMovimentsEmployees TEXT PRIMARY KEY,
@@ -513,7 +513,7 @@ CREATE TABLE IF NOT EXISTS VisitorsSchedules (
     endDate TEXT
 );
 
--- Zones, gates, parking lots and the command queues (helper "zones").
+-- Zones, gates, parking lots and the command queues.
 CREATE TABLE IF NOT EXISTS AccessZones (
     idAccessZones TEXT PRIMARY KEY,
     code TEXT NOT NULL DEFAULT '',

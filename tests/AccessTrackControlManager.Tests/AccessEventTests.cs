@@ -12,14 +12,14 @@ using CommandType = TCP_Messages.ClientToServerMessages.CommandType;
 
 namespace AccessTrackControlManager.Tests
 {
-    // Terminal events E1-E5 (verify, Suprema/Virdi/Anviz logs, Kimaldi card and keypad) and the access decisions they rest on.
+    // Terminal events (verify, Suprema/Virdi/Anviz logs, Kimaldi card and keypad) and the access decisions they rest on.
     public class AccessEventTests
     {
         private const string Granted = Oids.oidMovimentsTypeAccessGranted;
         private const string Denied = Oids.oidMovimentsTypeAccessDenied;
 
         [Fact]
-        public void VerifyGrantsEmployeeAndVisitorAndDeniesAnUnknownNumber() // E1
+        public void VerifyGrantsEmployeeAndVisitorAndDeniesAnUnknownNumber()
         {
             using (Harness h = new Harness())
             {
@@ -44,7 +44,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void SupremaLogEntryTogglesOnATimeTerminalAndChecksAFaceFailure() // E2
+        public void SupremaLogEntryTogglesOnATimeTerminalAndChecksAFaceFailure()
         {
             using (Harness h = new Harness())
             {
@@ -78,7 +78,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void VirdiLogAndAnvizVerifyAreProcessedAsMovements() // E3
+        public void VirdiLogAndAnvizVerifyAreProcessedAsMovements()
         {
             using (Harness h = new Harness())
             {
@@ -101,7 +101,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void KimaldiCardFindsEmployeeOrVisitorAndDeniesAnUnknownCard() // E4
+        public void KimaldiCardFindsEmployeeOrVisitorAndDeniesAnUnknownCard()
         {
             using (Harness h = new Harness())
             {
@@ -127,7 +127,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void KimaldiKeypadNumberAndPasswordOpensTheDoor() // E5
+        public void KimaldiKeypadNumberAndPasswordOpensTheDoor()
         {
             using (Harness h = new Harness())
             {
@@ -159,7 +159,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void SendUsersGivesAVisitorTheDatesOfTheGroupScheduledThereAndTheFace() // T4 for a visitor in two groups
+        public void SendUsersGivesAVisitorTheDatesOfTheGroupScheduledThereAndTheFace() // for a visitor in two groups
         {
             using (Harness h = new Harness())
             {

@@ -15,7 +15,7 @@ using DeviceType = AccessLogic.AccessDevices.Devices.DeviceType;
 
 namespace AccessTrackControlManager.Tests
 {
-    // Issues 4, 5, 7: the rules of the libraries the jobs rest on (what the job tests do not reach).
+    // The rules of the libraries the program rests on (what the other tests do not reach).
     public class AccessLogicRulesTests
     {
         private static DeviceConnection Connected(Terminal t)
@@ -187,7 +187,7 @@ namespace AccessTrackControlManager.Tests
             Assert.Equal(inem, CommonMethods.ConvertDeviceToInemNumber(device));
         }
 
-        // E4/E5: the card is an employee's (active card, employee not deleted), else the visitor's who borrowed it.
+        // Kimaldi card and keypad: the card is an employee's (active card, employee not deleted), else the visitor's who borrowed it.
         [Theory]
         [InlineData("active", 7)]
         [InlineData("inactive", 9)]
@@ -248,7 +248,7 @@ namespace AccessTrackControlManager.Tests
             }
         }
 
-        // E7 counts within the bounds; at the bounds the count passes the capacity but never goes below zero.
+        // Parking sensors count within the bounds; at the bounds the count passes the capacity but never goes below zero.
         [Theory]
         [InlineData(2, 2, 1, 0, 3, 0)]
         [InlineData(2, 0, 0, 1, 0, 2)]

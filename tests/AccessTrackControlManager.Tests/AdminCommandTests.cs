@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AccessTrackControlManager.Tests
 {
-    // Jobs T1-T6: the admin client's terminal commands over TCP (TCP_MessagesManager → DeviceManager → terminal).
+    // The admin client's terminal commands over TCP (TCP_MessagesManager → DeviceManager → terminal).
     public class AdminCommandTests
     {
         private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
@@ -63,7 +63,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void T1_StatusConnectAndDisconnectFollowTheTerminal()
+        public void StatusConnectAndDisconnectFollowTheTerminal()
         {
             using (Harness h = new Harness())
             {
@@ -83,7 +83,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void T2_OfflineMovimentsAreImportedOnceAndSentWithTheLastFlagged()
+        public void OfflineMovimentsAreImportedOnceAndSentWithTheLastFlagged()
         {
             using (Harness h = new Harness())
             {
@@ -114,7 +114,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void T3_GetUsersSendsEachTerminalUserWithTheNameFromTheDatabase()
+        public void GetUsersSendsEachTerminalUserWithTheNameFromTheDatabase()
         {
             using (Harness h = new Harness())
             {
@@ -152,7 +152,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void T4_SendUsersWritesEmployeeAndVisitorToTheTerminalAndLinksThem()
+        public void SendUsersWritesEmployeeAndVisitorToTheTerminalAndLinksThem()
         {
             using (Harness h = new Harness())
             {
@@ -192,7 +192,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void T5_DeleteUsersAndDeleteAdminChangeTheTerminalAndTheLinks()
+        public void DeleteUsersAndDeleteAdminChangeTheTerminalAndTheLinks()
         {
             using (Harness h = new Harness())
             {
@@ -229,7 +229,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void T6_StartEnrollAndReadCardReturnWhatTheTerminalAnswered()
+        public void StartEnrollAndReadCardReturnWhatTheTerminalAnswered()
         {
             using (Harness h = new Harness())
             {

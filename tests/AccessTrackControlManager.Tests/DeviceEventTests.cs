@@ -16,7 +16,7 @@ using Oids = AccessUtils.Oids;
 
 namespace AccessTrackControlManager.Tests
 {
-    // Terminal events E6–E13 of JOBS.md through DeviceManager as BuildDeviceList wires it.
+    // Terminal events through DeviceManager as BuildDeviceList wires it.
     public class DeviceEventTests
     {
         private static readonly string Today = DateTime.Now.DayOfWeek.ToString();
@@ -56,7 +56,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E6_KimaldiButtonsPrintAVisitorTicketAndRaiseTheEmergencyAlert()
+        public void KimaldiButtonsPrintAVisitorTicketAndRaiseTheEmergencyAlert()
         {
             using (Harness h = new Harness())
             {
@@ -77,7 +77,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E7_ParkingSensorsCountSuccessiveVehiclesWithinTheLotBounds()
+        public void ParkingSensorsCountSuccessiveVehiclesWithinTheLotBounds()
         {
             using (Harness h = new Harness())
             {
@@ -99,7 +99,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E8_EmployeePlateOpensTheGateAndKeepsTheImage()
+        public void EmployeePlateOpensTheGateAndKeepsTheImage()
         {
             using (Harness h = new Harness())
             {
@@ -122,7 +122,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E9_PeopleCountSwitchesTheZoneRelayWhenTheZoneFillsAndFrees()
+        public void PeopleCountSwitchesTheZoneRelayWhenTheZoneFillsAndFrees()
         {
             using (Harness h = new Harness())
             {
@@ -146,7 +146,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E10_UhfTagAndReaderSchedulesOpenAndCloseTheGates()
+        public void UhfTagAndReaderSchedulesOpenAndCloseTheGates()
         {
             using (Harness h = new Harness())
             {
@@ -173,7 +173,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E11_InbioTriggerUnlocksTheOtherPanelsOfTheZone()
+        public void InbioTriggerUnlocksTheOtherPanelsOfTheZone()
         {
             using (Harness h = new Harness())
             {
@@ -191,7 +191,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E12_DoorAndConnectionChangesAreBroadcast()
+        public void DoorAndConnectionChangesAreBroadcast()
         {
             using (Harness h = new Harness())
             {
@@ -214,7 +214,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E13_PanelsShowFullAndFreeWhenTheyConnect()
+        public void PanelsShowFullAndFreeWhenTheyConnect()
         {
             using (Harness h = new Harness())
             {
@@ -235,7 +235,7 @@ namespace AccessTrackControlManager.Tests
         }
 
         [Fact]
-        public void E1_UnidentifiedPeopleOnADeviceThatDecidesAccessAreShownDenied()
+        public void UnidentifiedPeopleOnADeviceThatDecidesAccessAreShownDenied()
         {
             using (Harness h = new Harness())
             {

@@ -14,7 +14,7 @@ using CommandType = TCP_Messages.ClientToServerMessages.CommandType;
 
 namespace AccessTrackControlManager.Tests
 {
-    // JOBS.md M1–M7: AccessControlManager's maintenance calls as Program.cs's timer or a host makes them; the queue rules.
+    // AccessControlManager's maintenance calls as Program.cs's timer or a host makes them; the queue rules.
     public class MaintenanceTests
     {
         private static int _seq;
@@ -174,7 +174,7 @@ namespace AccessTrackControlManager.Tests
             }
         }
 
-        // M4, and issue 7: CheckGrant takes the "ask to server" commands, CheckCommands the active ones; none is run twice,
+        // CheckGrant takes the "ask to server" commands, CheckCommands the active ones; none is run twice,
         // nor one already taken.
         [Fact]
         public void CheckGrantOpensQueuedRelaysAndEachQueueTakesItsCommandsOnce()
@@ -280,7 +280,7 @@ namespace AccessTrackControlManager.Tests
             }
         }
 
-        // Issue 5: the device import adds an employee, or updates (and undeletes) the one with the same number.
+        // The device import adds an employee, or updates (and undeletes) the one with the same number.
         [Fact]
         public void AddOrUpdateEmployeeInsertsThenUpdatesByNumber()
         {

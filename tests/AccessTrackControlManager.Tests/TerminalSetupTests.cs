@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AccessTrackControlManager.Tests
 {
-    // Jobs T7–T12: admin commands that set up a terminal, through TCP_MessagesManager and DeviceManager.
+    // Admin commands that set up a terminal, through TCP_MessagesManager and DeviceManager.
     public class TerminalSetupTests
     {
         private static void Acknowledged(AdminClient admin, string deviceId, string message)

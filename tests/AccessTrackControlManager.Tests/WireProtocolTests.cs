@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AccessTrackControlManager.Tests
 {
-    // Issue 3: the admin clients' frames and messages.
+    // The admin clients' frames and messages.
     public class WireProtocolTests
     {
         private static byte[] Frame(byte[] message)
