@@ -386,7 +386,7 @@ namespace AccessLogic.AccessEntities
                 DayScheduleBlockCollection blocks = (DayScheduleBlockCollection)timeZone.ConvertSchedulesCollection()[date.DayOfWeek];
                 for (int i = 0; blocks != null && i < blocks.Count; i++)
                 {
-                    DayScheduleBlock block = (DayScheduleBlock)blocks[i];
+                    DayScheduleBlock block = blocks[i];
                     TimeSpan start = block.StartHour.TimeOfDay - TimeSpan.FromMinutes(toleranceEntry);
                     TimeSpan stop = block.StopHour.TimeOfDay + TimeSpan.FromMinutes(toleranceOut);
                     if (date.TimeOfDay >= start && date.TimeOfDay <= stop)

@@ -139,7 +139,7 @@ namespace AccessTrackControlManager
                         DeviceConnection device = (DeviceConnection)_deviceManager.DeviceList[idDevice];
                         if (device.Enable)
                         {
-                            bool ret = _deviceManager.DeleteUsers(idDevice, Convert.ToInt32(number), out log);
+                            bool ret = _deviceManager.DeleteUsers(idDevice, number, out log);
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of delete number {0} From device {1}: {2}", number, device.Name, ret));
                         }
                     }
@@ -157,7 +157,7 @@ namespace AccessTrackControlManager
                         DeviceConnection device = (DeviceConnection)_deviceManager.DeviceList[idDevice];
                         if (device.Enable)
                         {
-                            bool ret = _deviceManager.SetUserDevice(idDevice, Convert.ToInt32(number), true, true, true, false, true, 0, 15, false, true, true, true, true, true);
+                            bool ret = _deviceManager.SetUserDevice(idDevice, number, true, true, true, false, true, 0, 15, false, true, true, true, true, true);
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of reactivate number {0} From device {1}: {2}", number, device.Name, ret));
                         }
                     }
@@ -551,11 +551,11 @@ namespace AccessTrackControlManager
                             else if (idCommandType == AccessUtils.Oids.oidCommandsGetUsers)
                             {
                                 string[] param = command.Split('|');
-                                int number = Convert.ToInt32(param[0]);
+                                int doorsInBio = Convert.ToInt32(param[0]);
                                 bool clearDatabase = Convert.ToBoolean(param[1]);
                                 bool importOnlyNewUsers = Convert.ToBoolean(param[2]);
                                 bool success = false;
-                                DataTable dtUsers = _deviceManager.GetUsersOnDevice(idDevice, number, out success);
+                                DataTable dtUsers = _deviceManager.GetUsersOnDevice(idDevice, doorsInBio, out success);
                                 AccessUtils.AccessUtils.Log.Debug("GetUsersOnDevice, finish");
                                 if (success)
                                 {
@@ -635,12 +635,12 @@ namespace AccessTrackControlManager
                                             if (device.IsIntegrated && device.NeedCardConversion)
                                             {
                                                 lanvotixCard = card;
-                                                string tst = Convert.ToInt64(card).ToString("X");
-                                                if (tst.Length > 6)
+                                                string hexCard = Convert.ToInt64(card).ToString("X");
+                                                if (hexCard.Length > 6)
                                                 {
-                                                    tst = tst.Substring(tst.Length - 6);
+                                                    hexCard = hexCard.Substring(hexCard.Length - 6);
                                                 }
-                                                card = Int32.Parse(tst, NumberStyles.HexNumber).ToString();
+                                                card = Int32.Parse(hexCard, NumberStyles.HexNumber).ToString();
                                             }
                                         }
                                         catch (Exception ex)
@@ -684,7 +684,7 @@ namespace AccessTrackControlManager
                                                 {
 
                                                     if (AddNewEmployeeData(enrollNumber, name, userPassword, hasFingerprint, hasCard, fprintData,
-                                                        card, Devices.GetDeviceType(device.DeviceType), idDevice, enabled, customID, hasFace, dtFace, lanvotixCard, number, privilege, hasPalm))
+                                                        card, Devices.GetDeviceType(device.DeviceType), idDevice, enabled, customID, hasFace, dtFace, lanvotixCard, doorsInBio, privilege, hasPalm))
                                                     {
                                                         _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction,
                                                                                 string.Format(_acTrack.Rm_GetString("Importado utilizador {0} do terminal {1}"), name, device.Name),
@@ -694,7 +694,7 @@ namespace AccessTrackControlManager
                                                 else
                                                 {
                                                     if (AddNewVisitorData(enrollNumber, name, userPassword, hasFingerprint, hasCard, fprintData,
-                                                        card, Devices.GetDeviceType(device.DeviceType), idDevice, enabled, hasFace, dtFace, number, privilege, hasPalm))
+                                                        card, Devices.GetDeviceType(device.DeviceType), idDevice, enabled, hasFace, dtFace, doorsInBio, privilege, hasPalm))
                                                     {
                                                         _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction,
                                                                                 string.Format(_acTrack.Rm_GetString("Importado visitante {0} do terminal {1}"), name, device.Name),
@@ -709,7 +709,7 @@ namespace AccessTrackControlManager
                                                 {
                                                     string idEmployee = emp.GetIdEmployee(enrollNumber, true);
                                                     if (UpdateEmployeeIDData(idEmployee, userPassword, hasFingerprint, hasCard, fprintData,
-                                                        card, Devices.GetDeviceType(device.DeviceType), idDevice, customID, hasFace, dtFace, lanvotixCard, number, privilege, hasPalm, enrollNumber))
+                                                        card, Devices.GetDeviceType(device.DeviceType), idDevice, customID, hasFace, dtFace, lanvotixCard, doorsInBio, privilege, hasPalm, enrollNumber))
                                                     {
                                                         _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction,
                                                                                 string.Format(_acTrack.Rm_GetString("Importado utilizador {0} do terminal {1}"), name, device.Name),
@@ -721,7 +721,7 @@ namespace AccessTrackControlManager
                                                     if (visitors.LoadVisitorData(enrollNumber))
                                                     {
                                                         if (UpdateVisitorIDData(visitors.IdVisitors, userPassword, hasFingerprint, hasCard, fprintData,
-                                                            card, Devices.GetDeviceType(device.DeviceType), idDevice, hasFace, dtFace, number, privilege, hasPalm, enrollNumber))
+                                                            card, Devices.GetDeviceType(device.DeviceType), idDevice, hasFace, dtFace, doorsInBio, privilege, hasPalm, enrollNumber))
                                                         {
                                                             _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction,
                                                                                     string.Format(_acTrack.Rm_GetString("Importado visitante {0} do terminal {1}"), name, device.Name),
@@ -741,13 +741,13 @@ namespace AccessTrackControlManager
                                                 if (!visitors.IsVisitor(enrollNumber))
                                                 {
                                                     // adicionar utilizadores e parametros de acesso ao terminal na lista
-                                                    devicesConnections.AddUserToDevice(idDevice, Oids.oidEmployee, number, privilege, (userPassword != "" ? 1 : 0),
+                                                    devicesConnections.AddUserToDevice(idDevice, Oids.oidEmployee, doorsInBio, privilege, (userPassword != "" ? 1 : 0),
                                                                 Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerprint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), enrollNumber);
                                                 }
                                                 else
                                                 {
                                                     // adicionar visitantes e parametros de acesso ao terminal na lista
-                                                    devicesConnections.AddVisitorToDevice(Oids.oidVisitors, idDevice, number, privilege, (userPassword != "" ? 1 : 0),
+                                                    devicesConnections.AddVisitorToDevice(Oids.oidVisitors, idDevice, doorsInBio, privilege, (userPassword != "" ? 1 : 0),
                                                                 Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerprint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), enrollNumber);
                                                 }
                                             }
@@ -762,7 +762,7 @@ namespace AccessTrackControlManager
                                                         // se o funcioanrio tem o idEmployee=-1, quer dizer que está na bd como eliminado, por isso vamos removelo da lista marcado para ser eliminado
                                                         devicesConnections.DelUserInDevice(idDevice, idEmployee);
                                                     }
-                                                    devicesConnections.AddUserToDevice(idDevice, idEmployee, number, privilege, (userPassword != "" ? 1 : 0),
+                                                    devicesConnections.AddUserToDevice(idDevice, idEmployee, doorsInBio, privilege, (userPassword != "" ? 1 : 0),
                                                                 Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerprint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), enrollNumber);
                                                 }
                                                 else
@@ -772,7 +772,7 @@ namespace AccessTrackControlManager
                                                         //remover da lista para depois adicionar novamente, evitar mais que um utilizador ao mesmo tempo
                                                         devicesConnections.DelVisitorInDevice(visitors.IdVisitors, idDevice);
                                                         // adicionar visitantes e parametros de acesso ao terminal na lista
-                                                        devicesConnections.AddVisitorToDevice(visitors.IdVisitors, idDevice, number, privilege, (userPassword != "" ? 1 : 0),
+                                                        devicesConnections.AddVisitorToDevice(visitors.IdVisitors, idDevice, doorsInBio, privilege, (userPassword != "" ? 1 : 0),
                                                                     Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerprint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), enrollNumber);
                                                     }
                                                 }
@@ -876,18 +876,18 @@ namespace AccessTrackControlManager
                             else if (idCommandType == Oids.oidCommandsSetInbioData)
                             {
                                 string[] param = command.Split('|');
-                                int number = Convert.ToInt32(param[0]);
-                                string type = param[1].ToString();
-                                string items = param[2].ToString();
-                                string names = param[3].ToString();
-                                string status = param[4].ToString();
+                                int type = Convert.ToInt32(param[0]);
+                                string tableName = param[1].ToString();
+                                string data = param[2].ToString();
+                                string filter = param[3].ToString();
+                                string options = param[4].ToString();
                                 string sched = param[5].ToString();
 
-                                if (items != "")
+                                if (data != "")
                                 {
                                     string resultInbio = "";
-                                    bool inbioResult = _deviceManager.AddInbioData(idDevice, number, type, items, names, status, out resultInbio);
-                                    AccessUtils.AccessUtils.Log.Debug("result of set " + items + "inbio data: " + resultInbio);
+                                    bool inbioResult = _deviceManager.AddInbioData(idDevice, type, tableName, data, filter, options, out resultInbio);
+                                    AccessUtils.AccessUtils.Log.Debug("result of set " + data + "inbio data: " + resultInbio);
 
                                     if (inbioResult)
                                     {
@@ -1516,8 +1516,8 @@ namespace AccessTrackControlManager
                             string command = dt.Rows[i]["command"].ToString();
                             try
                             {
-                                int idAlreadyRead = Convert.ToInt32(command);
-                                _deviceManager.GrantAccessDevice(idDevice, idAlreadyRead);
+                                int relayNumber = Convert.ToInt32(command);
+                                _deviceManager.GrantAccessDevice(idDevice, relayNumber);
 
                                 tb.UpdateCommand(idCommand, 1, "", "");
                             }

@@ -377,11 +377,11 @@ namespace AccessTrackControlManager
                             int enrollNumber = Convert.ToInt32(dt.Rows[0]["number"]);
                             string name = dt.Rows[0]["name"].ToString();
                             string pass = dt.Rows[0]["password"].ToString();
-                            int privlege = Convert.ToInt32(0);
+                            int privlege = 0;
                             uint enrollNumberCard = 0;
                             int cardConstumerID = 0;
                             bool enable = Convert.ToBoolean(dt.Rows[0]["enable"]);
-                            bool isAccessDevice = Convert.ToBoolean(dt.Rows[0]["hasAccess"]);
+                            bool hasAccess = Convert.ToBoolean(dt.Rows[0]["hasAccess"]);
 
                             if (!(dc.TimeTrackDeviceType != DeviceConnections.DeviceConnection.TimeTrackDevicesType.Suprema &&
                                 dc.TimeTrackDeviceType != DeviceConnections.DeviceConnection.TimeTrackDevicesType.Suprema_C3 &&
@@ -429,7 +429,7 @@ namespace AccessTrackControlManager
                                 int fingerSize = 768;
                                 int schedule = (int)userSchedules[0];
                                 if (schedule == 1) schedule = 255;
-                                retval = dc.SetCompleteUserInfo(enrollNumber, name, password, isAccessDevice,
+                                retval = dc.SetCompleteUserInfo(enrollNumber, name, password, hasAccess,
                                                                 privlege, enrollNumberCard, toAdd.Count,
                                                                 FingerprintsToBytes(toAdd, fingerSize),
                                                                 cardConstumerID, schedule, new Byte[0]);
@@ -490,7 +490,7 @@ namespace AccessTrackControlManager
                                 userSchedules.Add(tzStart);
                                 userSchedules.Add(tzStart + 1);
                                 userSchedules.Add(tzStart + 2);
-                                userSchedules.Add((int)1);
+                                userSchedules.Add(1);
                             }
                             else
                             {
@@ -525,11 +525,11 @@ namespace AccessTrackControlManager
                             int enrollNumber = Convert.ToInt32(dt.Rows[0]["number"]);
                             string name = dt.Rows[0]["name"].ToString();
                             string pass = dt.Rows[0]["password"].ToString();
-                            int privlege = Convert.ToInt32(0);
+                            int privlege = 0;
                             uint enrollNumberCard = 0;
                             int cardConstumerID = 0;
                             bool enable = Convert.ToBoolean(dt.Rows[0]["enable"]);
-                            bool isAccessDevice = Convert.ToBoolean(dt.Rows[0]["hasAccess"]);
+                            bool hasAccess = Convert.ToBoolean(dt.Rows[0]["hasAccess"]);
 
                             if (!(dc.TimeTrackDeviceType != DeviceConnections.DeviceConnection.TimeTrackDevicesType.Suprema &&
                                 dc.TimeTrackDeviceType != DeviceConnections.DeviceConnection.TimeTrackDevicesType.Suprema_C3 &&
@@ -577,7 +577,7 @@ namespace AccessTrackControlManager
                                 int fingerSize = 768;
                                 int schedule = (int)userSchedules[0];
                                 if (schedule == 1) schedule = 255;
-                                retval = dc.SetCompleteUserInfo(enrollNumber, name, password, isAccessDevice,
+                                retval = dc.SetCompleteUserInfo(enrollNumber, name, password, hasAccess,
                                                                 privlege, enrollNumberCard, toAdd.Count,
                                                                 FingerprintsToBytes(toAdd, fingerSize),
                                                                 cardConstumerID, schedule, new Byte[0]);

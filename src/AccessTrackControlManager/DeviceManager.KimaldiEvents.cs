@@ -465,8 +465,8 @@ namespace AccessTrackControlManager
                     aLot.IncrementActualOcupation();
                     aLot.UpdateActualOcupation();
 
-                    ParkingLotCount_SC aLotByteList = new ParkingLotCount_SC(aLot.IdParkingLots, aLot.MaxCapacity, aLot.ActualOcupation);
-                    broadcastTCPMessage(aLotByteList.GetByteListFromObject());
+                    ParkingLotCount_SC parkingLotCountMsg = new ParkingLotCount_SC(aLot.IdParkingLots, aLot.MaxCapacity, aLot.ActualOcupation);
+                    broadcastTCPMessage(parkingLotCountMsg.GetByteListFromObject());
 
                 }
                 else if (_in_Out_Sequence.MovimentType == Moviments.MovDirectionType.Exit)
@@ -474,8 +474,8 @@ namespace AccessTrackControlManager
                     aLot.DecrementActualOcupation();
                     aLot.UpdateActualOcupation();
 
-                    ParkingLotCount_SC aLotByteList = new ParkingLotCount_SC(aLot.IdParkingLots, aLot.MaxCapacity, aLot.ActualOcupation);
-                    broadcastTCPMessage(aLotByteList.GetByteListFromObject());
+                    ParkingLotCount_SC parkingLotCountMsg = new ParkingLotCount_SC(aLot.IdParkingLots, aLot.MaxCapacity, aLot.ActualOcupation);
+                    broadcastTCPMessage(parkingLotCountMsg.GetByteListFromObject());
                 }
 
             }

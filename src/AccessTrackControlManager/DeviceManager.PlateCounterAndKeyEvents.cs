@@ -640,7 +640,7 @@ namespace AccessTrackControlManager
         {
             #region ...
 
-            int idEmployee = -1;
+            int enrollNumber = -1;
             AccessEntities.CardRequisition cardRequi = new AccessEntities.CardRequisition();
             AccessEntities.Employees empls = new AccessEntities.Employees();
             KimaldiKeyboardManager.KeyboardManager keyMan = (KimaldiKeyboardManager.KeyboardManager)sender;
@@ -654,15 +654,15 @@ namespace AccessTrackControlManager
                 ((KimaldiKeyboardManager.KeyboardManager)_devicesKeyManagers[e.IdDevice]).StopKeysListen();
 
 
-                idEmployee = empls.GetIdEmployee(_readedCardNumber, e.Password);
-                if (idEmployee == -1)
+                enrollNumber = empls.GetIdEmployee(_readedCardNumber, e.Password);
+                if (enrollNumber == -1)
                 {
                     cardRequi.GetVisitorCardRequisition(_readedCardNumber, false);
-                    AccessEntities.Visitors vbds = new AccessEntities.Visitors();
+                    AccessEntities.Visitors visitors = new AccessEntities.Visitors();
 
-                    if (vbds.ConfirmVisitorPassword(cardRequi.VisitorNumber, e.Password))
+                    if (visitors.ConfirmVisitorPassword(cardRequi.VisitorNumber, e.Password))
                     {
-                        idEmployee = cardRequi.VisitorNumber;
+                        enrollNumber = cardRequi.VisitorNumber;
                     }
                 }
             }
@@ -675,15 +675,15 @@ namespace AccessTrackControlManager
 
                 if (empls.EmployeeExists(e.UserNumber, e.Password))
                 {
-                    idEmployee = e.UserNumber;
+                    enrollNumber = e.UserNumber;
                 }
 
-                if (idEmployee == -1)
+                if (enrollNumber == -1)
                 {
-                    AccessEntities.Visitors vbds = new AccessEntities.Visitors();
-                    if (vbds.ConfirmVisitorPassword(e.UserNumber, e.Password))
+                    AccessEntities.Visitors visitors = new AccessEntities.Visitors();
+                    if (visitors.ConfirmVisitorPassword(e.UserNumber, e.Password))
                     {
-                        idEmployee = e.UserNumber;
+                        enrollNumber = e.UserNumber;
                     }
                 }
 
@@ -691,7 +691,7 @@ namespace AccessTrackControlManager
             #endregion
 
             AccessDevices.Doors door = GetFirstDeviceDoor(e.IdDevice);
-            ProcessNewMoviment(0, idEmployee, e.IdDevice, device.Ip, DateTime.Now, AccessDevices.Devices.GetDeviceName(this._acTrack.Devs.DtDevices, e.IdDevice), 1, door, true, cardRequi, new Hashtable(), e.CommonIdDevice, -1, -1, -1, "-1");
+            ProcessNewMoviment(0, enrollNumber, e.IdDevice, device.Ip, DateTime.Now, AccessDevices.Devices.GetDeviceName(this._acTrack.Devs.DtDevices, e.IdDevice), 1, door, true, cardRequi, new Hashtable(), e.CommonIdDevice, -1, -1, -1, "-1");
 
             #endregion
         }

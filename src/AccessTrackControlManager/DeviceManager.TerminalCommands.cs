@@ -35,11 +35,11 @@ namespace AccessTrackControlManager
 
                         import = true;
                         AccessLogic.AccessDevices.Devices dev = new AccessLogic.AccessDevices.Devices();
-                        DataTable dtSupremaDevices = dev.GetAllDevices();
+                        DataTable dtAllDevices = dev.GetAllDevices();
                         bool getFingerPrints = false;
                         try
                         {
-                            getFingerPrints = dev.IsGetFingerPrintsSet(dtSupremaDevices, deviceID);
+                            getFingerPrints = dev.IsGetFingerPrintsSet(dtAllDevices, deviceID);
                         }
                         catch (Exception ex)
                         {
@@ -49,7 +49,7 @@ namespace AccessTrackControlManager
                         bool getFaces = false;
                         try
                         {
-                            getFaces = dev.IsGetFacesSet(dtSupremaDevices, deviceID);
+                            getFaces = dev.IsGetFacesSet(dtAllDevices, deviceID);
                         }
                         catch (Exception ex)
                         {
@@ -59,7 +59,7 @@ namespace AccessTrackControlManager
                         bool getPalms = false;
                         try
                         {
-                            getPalms = dev.IsGetPalmSet(dtSupremaDevices, deviceID);
+                            getPalms = dev.IsGetPalmSet(dtAllDevices, deviceID);
                         }
                         catch (Exception ex)
                         {

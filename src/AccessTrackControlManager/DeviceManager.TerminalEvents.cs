@@ -157,12 +157,12 @@ namespace AccessTrackControlManager {
                                     foreach (DayOfWeek d in dow.Keys) {
                                         if (actualDay == d) {
                                             DayScheduleBlockCollection dayPeriods = (DayScheduleBlockCollection)dow[d];
-                                            DayScheduleBlock au = new DayScheduleBlock();
+                                            DayScheduleBlock block = new DayScheduleBlock();
 
                                             for (int i = 0; i < dayPeriods.Count; i++) {
-                                                au = (DayScheduleBlock)dayPeriods[i];
-                                                DateTime startH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, au.StartHour.Hour, au.StartHour.Minute, 0);
-                                                DateTime endH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, au.StopHour.Hour, au.StopHour.Minute, 0);
+                                                block = dayPeriods[i];
+                                                DateTime startH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, block.StartHour.Hour, block.StartHour.Minute, 0);
+                                                DateTime endH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, block.StopHour.Hour, block.StopHour.Minute, 0);
 
                                                 if (DateTime.Now > startH && DateTime.Now < endH) {
                                                     AccessUtils.AccessUtils.Log.Debug("Device wrong, employee has schedule, open door");
@@ -224,12 +224,12 @@ namespace AccessTrackControlManager {
                                 foreach (DayOfWeek d in dow.Keys) {
                                     if (actualDay == d) {
                                         DayScheduleBlockCollection dayPeriods = (DayScheduleBlockCollection)dow[d];
-                                        DayScheduleBlock au = new DayScheduleBlock();
+                                        DayScheduleBlock block = new DayScheduleBlock();
 
                                         for (int i = 0; i < dayPeriods.Count; i++) {
-                                            au = (DayScheduleBlock)dayPeriods[i];
-                                            DateTime startH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, au.StartHour.Hour, au.StartHour.Minute, 0);
-                                            DateTime endH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, au.StopHour.Hour, au.StopHour.Minute, 0);
+                                            block = dayPeriods[i];
+                                            DateTime startH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, block.StartHour.Hour, block.StartHour.Minute, 0);
+                                            DateTime endH = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, block.StopHour.Hour, block.StopHour.Minute, 0);
 
                                             if (DateTime.Now > startH && DateTime.Now < endH) {
                                                 AccessUtils.AccessUtils.Log.Debug("Device wrong, visitor has schedule, open door");
@@ -245,9 +245,9 @@ namespace AccessTrackControlManager {
                             }
                         }
 
-                        VisitorMoviments empMov = new VisitorMoviments(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate, movementType, idDevices, String.Empty, false, "", new Doors(), Oids.oidMovimentsDirectionEntry, "", -1);
-                        empMov.AddMovimentsVisitorLogs(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate, e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, 0, idDevices, Oids.oidDoors, Oids.oidDoorMovimentTypeEntry, "");
-                        empMov.AddMoveDB(false);
+                        VisitorMoviments visMov = new VisitorMoviments(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate, movementType, idDevices, String.Empty, false, "", new Doors(), Oids.oidMovimentsDirectionEntry, "", -1);
+                        visMov.AddMovimentsVisitorLogs(visitors.Rows[0]["idVisitors"].ToString(), e.MovementDate, e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, 0, idDevices, Oids.oidDoors, Oids.oidDoorMovimentTypeEntry, "");
+                        visMov.AddMoveDB(false);
                     }
                 }
 
@@ -275,9 +275,7 @@ namespace AccessTrackControlManager {
                 catch { }
             }
 
-            int tnaEvent = e.TnaEvent;
-
-            ProcessNewMoviment(e.AttState, e.EnrollNumber, e.IdDevice, e.IpAddressDevice, e.MovementDate, e.NameDevice, e.VerifyMethod, doors, false, new CardRequisition(), new Hashtable(), e.IdDevice, doorRef, tnaEvent, e.EventType, e.WorkCode);
+            ProcessNewMoviment(e.AttState, e.EnrollNumber, e.IdDevice, e.IpAddressDevice, e.MovementDate, e.NameDevice, e.VerifyMethod, doors, false, new CardRequisition(), new Hashtable(), e.IdDevice, doorRef, e.TnaEvent, e.EventType, e.WorkCode);
         }
 
         private void            _device_OnVerifyUserAnviz(object sender, DeviceConnVerifyEventArgs e) {

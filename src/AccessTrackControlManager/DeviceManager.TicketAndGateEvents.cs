@@ -480,8 +480,8 @@ namespace AccessTrackControlManager
                         if (lastOpen.AddSeconds(openTime) < DateTime.Now && lastClose < closeGateDate && lastClose < lastOpen)
                         {
                             gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
-                            DeviceConnection deviceToOpen = (DeviceConnection)_deviceList[deviceIdClose];
-                            _acTrack.Devs.GrantAccess(deviceIdClose, deviceToOpen, relayCloseInt, -1);
+                            DeviceConnection deviceToClose = (DeviceConnection)_deviceList[deviceIdClose];
+                            _acTrack.Devs.GrantAccess(deviceIdClose, deviceToClose, relayCloseInt, -1);
                         }
                     }
 
@@ -490,8 +490,8 @@ namespace AccessTrackControlManager
                         if (lastOpen.AddSeconds(openTime) < DateTime.Now && lastClose < lastOpen)
                         {
                             gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
-                            DeviceConnection deviceToOpen = (DeviceConnection)_deviceList[deviceIdClose];
-                            _acTrack.Devs.GrantAccess(deviceIdClose, deviceToOpen, relayCloseInt, -1);
+                            DeviceConnection deviceToClose = (DeviceConnection)_deviceList[deviceIdClose];
+                            _acTrack.Devs.GrantAccess(deviceIdClose, deviceToClose, relayCloseInt, -1);
                         }
                     }
                 }

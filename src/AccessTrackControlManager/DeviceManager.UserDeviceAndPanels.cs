@@ -315,7 +315,6 @@ namespace AccessTrackControlManager {
 
           if (isMorphoDevice) {
             const int maxFingerPrintSize = 768;
-            var devicePassword = password;
             var timeZoneNumber = 255;
             var sendCompleteUser = true;
             if (Convert.ToBoolean(ConfigurationManager.AppSettings["FCP"])) {
@@ -334,7 +333,7 @@ namespace AccessTrackControlManager {
             }
 
             if (sendCompleteUser)
-              sucessSetingUserInfo = deviceConnection.SetCompleteUserInfo(enrollNumber, deviceName, devicePassword,
+              sucessSetingUserInfo = deviceConnection.SetCompleteUserInfo(enrollNumber, deviceName, password,
                 hasAccess, privilege, cardNumberI, fingerPrintsList.Count,
                 FingerprintsToBytes(fingerPrintsList, maxFingerPrintSize), customID, timeZoneNumber, new byte[0]);
             else

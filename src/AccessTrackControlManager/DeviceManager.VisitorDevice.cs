@@ -128,10 +128,9 @@ namespace AccessTrackControlManager
                             hasAccess, "", startDate, endDate);
                 AccessUtils.AccessUtils.Log.Debug("sucessSetingUserInfo " + sucessSetingUserInfo);
                 tryResult = connection.RefreshData();
-                var device = new Devices();
-                if (!device.IsVisitorAlreadyInDevice(connection.IdDevice, idVisitors))
+                if (!devices.IsVisitorAlreadyInDevice(connection.IdDevice, idVisitors))
                 {
-                    device.AddVisitorToDevice(idVisitors, connection.IdDevice, doorsInBio, privilege,
+                    devices.AddVisitorToDevice(idVisitors, connection.IdDevice, doorsInBio, privilege,
                         Convert.ToInt32(hasPassword), Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint),
                         Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(hasAccess),
                         enrollNumber);
@@ -196,14 +195,13 @@ namespace AccessTrackControlManager
                 }
                 if (hasFace)
                 {
-                    var f = new Faces();
-                    ArrayList faceList = f.BuildFaceList(enrollNumber.ToString(), dtFaces,
+                    ArrayList faceList = faces.BuildFaceList(enrollNumber.ToString(), dtFaces,
                         Devices.DeviceType.SchemaBioVisitorsBiopad);
                     if (faceList.Count > 0)
                     {
-                        var aux = (Faces)faceList[0];
-                        connection.SetFace(connection.MachineNumber, enrollNumber, 50, aux.TemplateStr,
-                            aux.TemplateStr.Length);
+                        var face = (Faces)faceList[0];
+                        connection.SetFace(connection.MachineNumber, enrollNumber, 50, face.TemplateStr,
+                            face.TemplateStr.Length);
                     }
                 }
                 if (connection.DeviceType == DeviceConnection.DevicesType.SilkBio110Av ||
@@ -218,15 +216,7 @@ namespace AccessTrackControlManager
                     connection.DeviceType == DeviceConnection.DevicesType.Mb10 ||
                     connection.DeviceType == DeviceConnection.DevicesType.ZkTecoSingle)
                 {
-                    var permissions = 768;
-                    int passInt = -1;
-                    try
-                    {
-                        passInt = Convert.ToInt32(password);
-                    }
-                    catch
-                    {
-                    }
+                    var maxFingerPrintSize = 768;
                     int timeZone = 255;
                     bool writeTimeZone = true;
                     if (Convert.ToBoolean(ConfigurationManager.AppSettings["FCP"]))
@@ -268,8 +258,8 @@ namespace AccessTrackControlManager
                     if (writeTimeZone)
                     {
                         sucessSetingUserInfo =
-                            connection.SetCompleteUserInfo(enrollNumber, name, passInt, hasAccess, privilege, card,
-                                filteredFps.Count, FingerprintsToBytes(filteredFps, permissions), cardPrivilege, timeZone, new byte[0]);
+                            connection.SetCompleteUserInfo(enrollNumber, name, password, hasAccess, privilege, card,
+                                filteredFps.Count, FingerprintsToBytes(filteredFps, maxFingerPrintSize), cardPrivilege, timeZone, new byte[0]);
                     }
                 }
                 if (sucessSetingUserInfo)

@@ -72,52 +72,52 @@ namespace AccessTrackControlManager
           panelConnection.OnDisconnect += new PanelConnection.OnDisconnectDelegate(this.panel_OnDisconnect);
           panelConnection.OnError += new PanelConnection.OnErrorDelegate(this.panel_OnError);
           if (!panelConnection.Ping())
-            AccessUtils.AccessUtils.Log.Warn((object) ("Cant pinging panel ip : " + panelConnection.IpPanel + "!!"));
+            AccessUtils.AccessUtils.Log.Warn("Cant pinging panel ip : " + panelConnection.IpPanel + "!!");
           else
           {
-            AccessUtils.AccessUtils.Log.Info((object) ("Ping for panel ip : " + panelConnection.IpPanel + " success!!"));
+            AccessUtils.AccessUtils.Log.Info("Ping for panel ip : " + panelConnection.IpPanel + " success!!");
             panelConnection.ConnectPanel();
           }
         }
       }
       catch (Exception ex)
       {
-        AccessUtils.AccessUtils.Log.Error((object) "Error building panels List!!!", ex);
+        AccessUtils.AccessUtils.Log.Error("Error building panels List!!!", ex);
       }
     }
 
     public void BuildDeviceList()
     {
-      AccessUtils.AccessUtils.Log.Debug((object) "BuildDeviceList 1");
+      AccessUtils.AccessUtils.Log.Debug("BuildDeviceList 1");
       bool kimaldiUdpRegistered = false;
       bool sdkInitialized = false;
-      foreach (string deviceKey in (IEnumerable) this._acTrack.Devs.AllDevices.Keys)
+      foreach (string deviceKey in this._acTrack.Devs.AllDevices.Keys)
       {
-        DeviceConnections.DeviceConnection allDevice = (DeviceConnections.DeviceConnection) this._acTrack.Devs.AllDevices[(object) deviceKey];
-        if (!allDevice.Enable)
+        DeviceConnections.DeviceConnection device = (DeviceConnections.DeviceConnection) this._acTrack.Devs.AllDevices[deviceKey];
+        if (!device.Enable)
         {
-          AccessUtils.AccessUtils.Log.Info((object) ("Device is disabled, ignored connection. id dev : " + deviceKey));
+          AccessUtils.AccessUtils.Log.Info("Device is disabled, ignored connection. id dev : " + deviceKey);
         }
         else
         {
-          AccessLogic.AccessDevices.Devices.DeviceType deviceType = AccessLogic.AccessDevices.Devices.GetDeviceType(this._acTrack.Devs.DtDevices, allDevice.IdDevice);
+          AccessLogic.AccessDevices.Devices.DeviceType deviceType = AccessLogic.AccessDevices.Devices.GetDeviceType(this._acTrack.Devs.DtDevices, device.IdDevice);
           try
           {
             if (!this._currentMovimentDevice.ContainsKey(deviceKey))
             {
-              AccessUtils.AccessUtils.Log.Info((object) ("Adding mov device item for id dev : " + deviceKey));
+              AccessUtils.AccessUtils.Log.Info("Adding mov device item for id dev : " + deviceKey);
               this._currentMovimentDevice.Add(deviceKey, Doors.DoorMovType.None);
             }
           }
           catch (Exception ex)
           {
-            AccessUtils.AccessUtils.Log.Error((object) "Error adding current mov device!", ex);
+            AccessUtils.AccessUtils.Log.Error("Error adding current mov device!", ex);
           }
-          if (allDevice.DeviceType == DeviceConnections.DeviceConnection.DevicesType.ControlCardKimaldi)
+          if (device.DeviceType == DeviceConnections.DeviceConnection.DevicesType.ControlCardKimaldi)
           {
-            if (!allDevice.Enable)
+            if (!device.Enable)
             {
-              AccessUtils.AccessUtils.Log.Info((object) ("DeviceConnection.DevicesType.ControlCardKimaldi disabled  id dev : " + deviceKey));
+              AccessUtils.AccessUtils.Log.Info("DeviceConnection.DevicesType.ControlCardKimaldi disabled  id dev : " + deviceKey);
             }
             else
             {
@@ -125,93 +125,93 @@ namespace AccessTrackControlManager
               {
                 if (!kimaldiUdpRegistered)
                 {
-                  this.RegisterEvents(allDevice, deviceType);
+                  this.RegisterEvents(device, deviceType);
                   kimaldiUdpRegistered = true;
-                  this._deviceList.Add((object) allDevice.IdDevice, (object) allDevice);
-                  allDevice.ConnectEthernet();
+                  this._deviceList.Add(device.IdDevice, device);
+                  device.ConnectEthernet();
                 }
                 else
                 {
-                  AccessUtils.AccessUtils.Log.Info((object) ("Set device connected : " + allDevice.IdDevice));
-                  allDevice.Connected = true;
+                  AccessUtils.AccessUtils.Log.Info("Set device connected : " + device.IdDevice);
+                  device.Connected = true;
                 }
               }
               else
               {
-                this.RegisterEvents(allDevice, deviceType);
-                this._deviceList.Add((object) allDevice.IdDevice, (object) allDevice);
-                allDevice.ConnectEthernet();
+                this.RegisterEvents(device, deviceType);
+                this._deviceList.Add(device.IdDevice, device);
+                device.ConnectEthernet();
               }
               Doors doors = new Doors();
-              AccessUtils.AccessUtils.Log.Debug((object) ("Getting device id " + deviceKey + " doors!"));
+              AccessUtils.AccessUtils.Log.Debug("Getting device id " + deviceKey + " doors!");
               this._deviceDoors = doors.GetDeviceDoors(this._deviceDoors, deviceKey);
-              foreach (string doorDeviceId in (IEnumerable) this._deviceDoors.Keys)
+              foreach (string doorDeviceId in this._deviceDoors.Keys)
               {
-                Hashtable deviceDoor = (Hashtable) this._deviceDoors[(object) doorDeviceId];
-                foreach (int doorKey in (IEnumerable) deviceDoor.Keys)
+                Hashtable deviceDoor = (Hashtable) this._deviceDoors[doorDeviceId];
+                foreach (int doorKey in deviceDoor.Keys)
                 {
-                  Doors doorByReader = (Doors) deviceDoor[(object) doorKey];
-                  AccessUtils.AccessUtils.Log.Debug((object) ("door for id Device : " + doorDeviceId + " doorType : " + doorByReader.DoorTypeName + " idDoorType : " + doorByReader.IdDoor));
+                  Doors doorByReader = (Doors) deviceDoor[doorKey];
+                  AccessUtils.AccessUtils.Log.Debug("door for id Device : " + doorDeviceId + " doorType : " + doorByReader.DoorTypeName + " idDoorType : " + doorByReader.IdDoor);
                 }
               }
             }
           }
-          else if (allDevice.DeviceType == DeviceConnections.DeviceConnection.DevicesType.ControlCardTarjoo)
+          else if (device.DeviceType == DeviceConnections.DeviceConnection.DevicesType.ControlCardTarjoo)
           {
             Doors doors = new Doors();
-            this._deviceDoors = doors.GetDeviceDoors(this._deviceDoors, allDevice.IdDevice);
+            this._deviceDoors = doors.GetDeviceDoors(this._deviceDoors, device.IdDevice);
             if (this._devicesKeyManagers == null)
               this._devicesKeyManagers = new Hashtable();
-            if (!this._devicesKeyManagers.ContainsKey((object) allDevice.IdDevice))
+            if (!this._devicesKeyManagers.ContainsKey(device.IdDevice))
             {
               AccessLogic.AccessDevices.Devices devices = new AccessLogic.AccessDevices.Devices();
-              KeyboardManager keyboard = new KeyboardManager(allDevice, devices.GetAutenticationType(allDevice.IdDevice));
+              KeyboardManager keyboard = new KeyboardManager(device, devices.GetAutenticationType(device.IdDevice));
               keyboard.OnResultKeyboard += new OnResultKeyboardEventHandler(this.keyManag_OnResultKeyboard);
-              if (devices.GetAutenticationType(allDevice.IdDevice) != KeyboardManager.AutenticationType.CngSequentialWithWiegandIn)
+              if (devices.GetAutenticationType(device.IdDevice) != KeyboardManager.AutenticationType.CngSequentialWithWiegandIn)
                 keyboard.StartKeysListen();
-              this._devicesKeyManagers.Add((object) allDevice.IdDevice, (object) keyboard);
+              this._devicesKeyManagers.Add(device.IdDevice, keyboard);
             }
-            this._deviceList.Add((object) allDevice.IdDevice, (object) allDevice);
-            this.RegisterEvents(allDevice, deviceType);
+            this._deviceList.Add(device.IdDevice, device);
+            this.RegisterEvents(device, deviceType);
           }
-          else if (allDevice.IsAdms)
+          else if (device.IsAdms)
           {
-            this._deviceList.Add((object) allDevice.IdDevice, (object) allDevice);
+            this._deviceList.Add(device.IdDevice, device);
           }
           else
           {
-            this._deviceList.Add((object) allDevice.IdDevice, (object) allDevice);
-            this.RegisterEvents(allDevice, deviceType);
+            this._deviceList.Add(device.IdDevice, device);
+            this.RegisterEvents(device, deviceType);
           }
-          if (allDevice.Enable && !allDevice.IsAdms)
+          if (device.Enable && !device.IsAdms)
           {
-            if (!(allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_QR_Code && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_Slim && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay_Vehicle_GateIn && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay_Vehicle_GateOut && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate_Vehicle_GateIn && allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate_Vehicle_GateOut) || allDevice.DeviceType == DeviceConnections.DeviceConnection.DevicesType.ControlCardTarjooSuprema)
+            if (!(device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_QR_Code && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_Slim && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay_Vehicle_GateIn && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Gate_Relay_Vehicle_GateOut && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate_Vehicle_GateIn && device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ISO_Card_Reader_Suprema_With_Boom_Gate_Vehicle_GateOut) || device.DeviceType == DeviceConnections.DeviceConnection.DevicesType.ControlCardTarjooSuprema)
             {
               if (!sdkInitialized)
               {
-                allDevice.InitSDK();
+                device.InitSDK();
                 sdkInitialized = true;
               }
             }
             if (deviceType == AccessLogic.AccessDevices.Devices.DeviceType.SerialReader)
             {
-              allDevice.ConnectCOM();
-              allDevice.StartRealTimeReads();
+              device.ConnectCOM();
+              device.StartRealTimeReads();
             }
             else
             {
-              if (allDevice.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ControlCardKimaldi)
+              if (device.DeviceType != DeviceConnections.DeviceConnection.DevicesType.ControlCardKimaldi)
               {
-                allDevice.ConnectEthernet();
-                allDevice.SetDeviceTime(99);
-                if (allDevice.DeviceType == DeviceConnections.DeviceConnection.DevicesType.SEAppG3)
-                  allDevice.StartRealTimeReads();
+                device.ConnectEthernet();
+                device.SetDeviceTime(99);
+                if (device.DeviceType == DeviceConnections.DeviceConnection.DevicesType.SEAppG3)
+                  device.StartRealTimeReads();
               }
             }
-            if (!allDevice.Connected)
-              AccessUtils.AccessUtils.Log.Error((object) ("Cannot connect to device : " + allDevice.Name + "!" + allDevice.LastErrorString));
+            if (!device.Connected)
+              AccessUtils.AccessUtils.Log.Error("Cannot connect to device : " + device.Name + "!" + device.LastErrorString);
             else
-              this.UpdateDeviceLastCommunication(allDevice.IdDevice);
+              this.UpdateDeviceLastCommunication(device.IdDevice);
           }
         }
       }
@@ -221,7 +221,7 @@ namespace AccessTrackControlManager
       DeviceConnections.DeviceConnection _device,
       AccessLogic.AccessDevices.Devices.DeviceType devType)
     {
-      AccessUtils.AccessUtils.Log.Debug((object) ("Going to register events for device : " + _device.Name + " devtype : " + (object) _device.DeviceType));
+      AccessUtils.AccessUtils.Log.Debug("Going to register events for device : " + _device.Name + " devtype : " + _device.DeviceType);
       switch (devType)
       {
         case AccessLogic.AccessDevices.Devices.DeviceType.SerialReader:
@@ -231,18 +231,18 @@ namespace AccessTrackControlManager
           _device.OnDisconnect += new DeviceConnections.DisconnectDevice(this._device_OnDisconnect);
           if (this._deviceReadedTagManag == null)
             this._deviceReadedTagManag = new Hashtable();
-          _device.onReceiveNewActiveTag += new DeviceConnections.ActiveTagReceivedEventHandler((o, e) => AccessUtils.AccessUtils.Log.Debug((object) ("-- Test onReceiveNewActiveTag -- Tag: " + e.Number)));
+          _device.onReceiveNewActiveTag += new DeviceConnections.ActiveTagReceivedEventHandler((o, e) => AccessUtils.AccessUtils.Log.Debug("-- Test onReceiveNewActiveTag -- Tag: " + e.Number));
           _device.onReceiveNewCumulativeListActiveTag += delegate(object o, DeviceConnections.ActiveTagCumulativeListReceivedEventArgs e)
           {
             this.UpdateDeviceLastCommunication(e.IdDevice);
             foreach (DictionaryEntry cumulativeList in e.CumulativeList)
-              AccessUtils.AccessUtils.Log.Debug((object) ("-- Test onReceiveNewCumulativeListActiveTag -- Tag: " + cumulativeList.Key));
+              AccessUtils.AccessUtils.Log.Debug("-- Test onReceiveNewCumulativeListActiveTag -- Tag: " + cumulativeList.Key);
           };
           _device.onReceiveUpdatesMembersCumulativeListActiveTag += delegate(object o, DeviceConnections.ActiveCumulativeListUpdateRecievedEventArgs e)
           {
             this.UpdateDeviceLastCommunication(e.IdDevice);
             foreach (DictionaryEntry cumulativeList in e.UpdateMemberscumulativeList)
-              AccessUtils.AccessUtils.Log.Debug((object) ("-- Test onReceiveUpdatesMembersCumulativeListActiveTag -- Tag: " + cumulativeList.Key));
+              AccessUtils.AccessUtils.Log.Debug("-- Test onReceiveUpdatesMembersCumulativeListActiveTag -- Tag: " + cumulativeList.Key);
           };
           break;
         case AccessLogic.AccessDevices.Devices.DeviceType.ControlCardKimaldi:
@@ -285,8 +285,7 @@ namespace AccessTrackControlManager
             DataTable gatesDetailsByDevice = new Gates().GetGatesDetailsByDevice(_device.IdDevice);
             if (gatesDetailsByDevice != null && gatesDetailsByDevice.Rows.Count > 0)
             {
-              TimerCallback callback = new TimerCallback(this._device_OnInbioReaderSchedule);
-              this.timerTagInbioSchedule = new System.Threading.Timer(callback, (object) null, 5000, 30000);
+              this.timerTagInbioSchedule = new System.Threading.Timer(new TimerCallback(this._device_OnInbioReaderSchedule), null, 5000, 30000);
               break;
             }
             break;
@@ -334,8 +333,7 @@ namespace AccessTrackControlManager
             DataTable gatesDetailsByDevice = new Gates().GetGatesDetailsByDevice(_device.IdDevice);
             if (gatesDetailsByDevice != null && gatesDetailsByDevice.Rows.Count > 0)
             {
-              TimerCallback callback = new TimerCallback(this._device_OnInbioReaderSchedule);
-              this.timerTagInbioSchedule = new System.Threading.Timer(callback, (object) null, 5000, 30000);
+              this.timerTagInbioSchedule = new System.Threading.Timer(new TimerCallback(this._device_OnInbioReaderSchedule), null, 5000, 30000);
               break;
             }
             break;

@@ -10,7 +10,7 @@ namespace AccessTrackControlManager
 {
     public class TCP_MessagesManager
     {
-        private TCPServer _tpcServer;
+        private TCPServer _tcpServer;
         private DeviceManager _deviceManager;
         private int _tcpPort;
         private Hashtable _deviceOwners;
@@ -26,14 +26,14 @@ namespace AccessTrackControlManager
 
         private void StartTCPServer()
         {
-            _tpcServer = new TCPServer();
+            _tcpServer = new TCPServer();
             
             registerEventsTCP();
             try
             {
-                _tpcServer.CanListen = true;
-                _tpcServer.Port = _tcpPort;
-                _tpcServer.Listen();
+                _tcpServer.CanListen = true;
+                _tcpServer.Port = _tcpPort;
+                _tcpServer.Listen();
             }
             catch (Exception ex)
             {
@@ -44,21 +44,21 @@ namespace AccessTrackControlManager
 
         public void StopTCPServer()
         {
-            _tpcServer.CanListen = false;
-            _tpcServer.Stop();
+            _tcpServer.CanListen = false;
+            _tcpServer.Stop();
         }
 
         #region Eventos TCP
 
         private void registerEventsTCP()
         {
-            _tpcServer.OnDataReceived += new TCPServer.OnDataReceivedDelegate(tpcServer_OnDataReceived);
+            _tcpServer.OnDataReceived += new TCPServer.OnDataReceivedDelegate(tcpServer_OnDataReceived);
 
-            _tpcServer.OnError += new TCPServer.OnErrorDelegate(tpcServer_OnError);
+            _tcpServer.OnError += new TCPServer.OnErrorDelegate(tcpServer_OnError);
 
-            _tpcServer.OnConnect += new TCPServer.OnConnectDelegate(tpcServer_OnConnect);
+            _tcpServer.OnConnect += new TCPServer.OnConnectDelegate(tcpServer_OnConnect);
 
-            _tpcServer.OnDisconnect += new TCPServer.OnDisconnectDelegate(_tpcServer_OnDisconnect);
+            _tcpServer.OnDisconnect += new TCPServer.OnDisconnectDelegate(_tcpServer_OnDisconnect);
 
         }
 
@@ -69,22 +69,22 @@ namespace AccessTrackControlManager
                 AccessUtils.AccessUtils.Log.Debug("BroadCastMessage: message is NULL!");
                 return;
             }
-            _tpcServer.Broadcast(message);
+            _tcpServer.Broadcast(message);
         }
 
-        private void tpcServer_OnError(object Sender, Exception Exception)
+        private void tcpServer_OnError(object Sender, Exception Exception)
         {
-            _tpcServer.CanListen = false;
-            _tpcServer.Stop();
+            _tcpServer.CanListen = false;
+            _tcpServer.Stop();
             StartTCPServer();
         }
 
-        private void tpcServer_OnConnect(object Sender, System.Net.EndPoint Client)
+        private void tcpServer_OnConnect(object Sender, System.Net.EndPoint Client)
         {
-            _tpcServer.CanListen = true;
+            _tcpServer.CanListen = true;
         }
 
-        private void tpcServer_OnDataReceived(object sender, byte[] data, TCPServer.StateObject clientState)
+        private void tcpServer_OnDataReceived(object sender, byte[] data, TCPServer.StateObject clientState)
         {            
             processDataReceived(data, clientState);
         }
@@ -93,7 +93,7 @@ namespace AccessTrackControlManager
 
         private void processDataReceived(byte[] data, TCPServer.StateObject clientState)
         {
-            AccessUtils.AccessUtils.Log.Debug("tpcServer_OnDataReceived: Start!");
+            AccessUtils.AccessUtils.Log.Debug("tcpServer_OnDataReceived: Start!");
             
             try
             {
@@ -154,14 +154,14 @@ namespace AccessTrackControlManager
                                 if (sucess)
                                 {
                                     TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC sucessMessage = new TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC(deviceId, enrollNumber,true ,false);
-                                    _tpcServer.Send(clientState.Socket, sucessMessage.GetByteListFromObject());
+                                    _tcpServer.Send(clientState.Socket, sucessMessage.GetByteListFromObject());
                                     AccessUtils.AccessUtils.Log.Debug("SEND SUCESS MESSAGE: " + enrollNumber);
                                     System.Threading.Thread.Sleep(10);
                                 }
                                 else
                                 {
                                     TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC erroMessage = new TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC(deviceId, enrollNumber, false, false);
-                                    _tpcServer.Send(clientState.Socket, erroMessage.GetByteListFromObject());
+                                    _tcpServer.Send(clientState.Socket, erroMessage.GetByteListFromObject());
                                     AccessUtils.AccessUtils.Log.Debug("SEND ERROR MESSAGE: " + enrollNumber);
                                     System.Threading.Thread.Sleep(10);
                                 }
@@ -177,7 +177,7 @@ namespace AccessTrackControlManager
 
                     //Send last message indicating did envoy all users
                     TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC lastMessage = new TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC("0", 0, true,true);
-                    _tpcServer.Send(clientState.Socket, lastMessage.GetByteListFromObject());
+                    _tcpServer.Send(clientState.Socket, lastMessage.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                     mType.Dispose();
@@ -190,12 +190,12 @@ namespace AccessTrackControlManager
             }
             catch (Exception ex)
             {
-                AccessUtils.AccessUtils.Log.Error("tpcServer_OnDataReceived: " + ex.Message);
-                AccessUtils.AccessUtils.Log.Error("tpcServer_OnDataReceived: ", ex);
+                AccessUtils.AccessUtils.Log.Error("tcpServer_OnDataReceived: " + ex.Message);
+                AccessUtils.AccessUtils.Log.Error("tcpServer_OnDataReceived: ", ex);
             }
         }
 
-        private void _tpcServer_OnDisconnect(object Sender, System.Net.IPEndPoint Client)
+        private void _tcpServer_OnDisconnect(object Sender, System.Net.IPEndPoint Client)
         {
             ArrayList keysToDel = new ArrayList();
             keysToDel.Clear();
@@ -270,12 +270,12 @@ namespace AccessTrackControlManager
                 if (deleteSucess)
                 {
                     TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC admDeleted = new TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC(devID, true, true);
-                    _tpcServer.Send(client.Socket, admDeleted.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, admDeleted.GetByteListFromObject());
                 }
                 else
                 {
                     TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC admDeleted = new TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC(devID, false, true);
-                    _tpcServer.Send(client.Socket, admDeleted.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, admDeleted.GetByteListFromObject());
                 }
                 Thread.Sleep(100);
             }
@@ -294,12 +294,12 @@ namespace AccessTrackControlManager
                     if (deleteBio)
                     {
                         TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC userDeleted = new TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC(devID, enrollNumber, true, true);
-                        _tpcServer.Send(client.Socket, userDeleted.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, userDeleted.GetByteListFromObject());
                     }
                     else
                     {
                         TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC userDeleted = new TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC(devID, enrollNumber, false, true);
-                        _tpcServer.Send(client.Socket, userDeleted.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, userDeleted.GetByteListFromObject());
                     }
                     Thread.Sleep(100);
                 }
@@ -315,14 +315,14 @@ namespace AccessTrackControlManager
                 }
 
                 TCP_Messages.ServerToClientMessages.UserEnrollInTerminal_SC userEnroll = new TCP_Messages.ServerToClientMessages.UserEnrollInTerminal_SC(temp);
-                _tpcServer.Send(client.Socket, userEnroll.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, userEnroll.GetByteListFromObject());
                 Thread.Sleep(10);
             }
             else if (cmdMessage.CommandType == TCP_Messages.ClientToServerMessages.CommandType.ReadCard)
             {
                 string devID = cmdMessage.Parameter.ToString();
                 TCP_Messages.ServerToClientMessages.ReadCardInTerminal_SC readCard = new TCP_Messages.ServerToClientMessages.ReadCardInTerminal_SC(_deviceManager.ReadCard(devID));
-                _tpcServer.Send(client.Socket, readCard.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, readCard.GetByteListFromObject());
                 Thread.Sleep(10);
             }
             else if (cmdMessage.CommandType == TCP_Messages.ClientToServerMessages.CommandType.GetUsers)
@@ -439,7 +439,7 @@ namespace AccessTrackControlManager
                 if (_deviceManager.SetDeviceTime(devID))
                 {
                     TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, result);
-                    _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                     response.Dispose();
                 }
@@ -452,7 +452,7 @@ namespace AccessTrackControlManager
                 if (_deviceManager.DelLog(devID, out sRet))
                 {
                     TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, result);
-                    _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                     response.Dispose();
                 }
@@ -464,7 +464,7 @@ namespace AccessTrackControlManager
                 string schedule = schedules[1].ToString();
 
                 TCP_Messages.ServerToClientMessages.TimezoneStatus_SC status = new TCP_Messages.ServerToClientMessages.TimezoneStatus_SC(devID, schedule, _deviceManager.SetSchedule(devID, schedule));
-                _tpcServer.Send(client.Socket, status.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, status.GetByteListFromObject());
 
                 status.Dispose();
             }
@@ -480,14 +480,14 @@ namespace AccessTrackControlManager
                 foreach (string user in users)
                 {
                     status = new TCP_Messages.ServerToClientMessages.UserTimezoneStatus_SC(user, devID, schedule, false);
-                    _tpcServer.Send(client.Socket, status.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, status.GetByteListFromObject());
 
                     status.Dispose();
                     Thread.Sleep(1000);
                 }
 
                 status = new TCP_Messages.ServerToClientMessages.UserTimezoneStatus_SC("0", devID, schedule, true);
-                _tpcServer.Send(client.Socket, status.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, status.GetByteListFromObject());
                 status.Dispose();
             }
             else if (cmdMessage.CommandType == TCP_Messages.ClientToServerMessages.CommandType.SetDeviceTimeZone)
@@ -504,7 +504,7 @@ namespace AccessTrackControlManager
                     sRes = "Não foi possível atribuir o horário ao terminal.";
 
                 TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, sRes);
-                _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                 response.Dispose();
             }
@@ -527,7 +527,7 @@ namespace AccessTrackControlManager
                 }
 
                 TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, sRes);
-                _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                 response.Dispose();
             }
@@ -557,7 +557,7 @@ namespace AccessTrackControlManager
                             result = "Não foi possível alterar dados";
 
                         TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, result);
-                        _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                         response.Dispose();
                     }
@@ -578,7 +578,7 @@ namespace AccessTrackControlManager
                     sRes = "Não foi possível sincronizar evento";
 
                 TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, sRes);
-                _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                 response.Dispose();
             }
@@ -614,7 +614,7 @@ namespace AccessTrackControlManager
                     sRes = "Não foi possível sincronizar a configuração";
 
                 TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, sRes);
-                _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                 response.Dispose();
             }
@@ -631,14 +631,14 @@ namespace AccessTrackControlManager
             {
                 string devID = cmdMessage.Parameter.ToString();
                 TCP_Messages.ServerToClientMessages.ReadInfo_SC read = new TCP_Messages.ServerToClientMessages.ReadInfo_SC(_deviceManager.ReadSystemInfo(devID), 0);
-                _tpcServer.Send(client.Socket, read.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, read.GetByteListFromObject());
                 Thread.Sleep(10);
             }
             else if (cmdMessage.CommandType == TCP_Messages.ClientToServerMessages.CommandType.GetTerminalParameters)
             {
                 string devID = cmdMessage.Parameter.ToString();
                 TCP_Messages.ServerToClientMessages.ReadInfo_SC read = new TCP_Messages.ServerToClientMessages.ReadInfo_SC(_deviceManager.ReadConfig(devID), 1);
-                _tpcServer.Send(client.Socket, read.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, read.GetByteListFromObject());
                 Thread.Sleep(10);
             }
             else if (cmdMessage.CommandType == TCP_Messages.ClientToServerMessages.CommandType.SetTerminalParameters)
@@ -655,7 +655,7 @@ namespace AccessTrackControlManager
                     res = "Não foi possível alterar a configuração!";
 
                 TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC response = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(devID, res);
-                _tpcServer.Send(client.Socket, response.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, response.GetByteListFromObject());
 
                 response.Dispose();
             }
@@ -671,7 +671,7 @@ namespace AccessTrackControlManager
             {
                 bool isOnline = _deviceManager.IsDeviceConnected(deviceID);
                 TCP_Messages.ServerToClientMessages.StatusDevice_SC message = new TCP_Messages.ServerToClientMessages.StatusDevice_SC(deviceID, isOnline);
-                _tpcServer.Send(client.Socket, message.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, message.GetByteListFromObject());
                 message.Dispose();
             }
         }
@@ -697,7 +697,7 @@ namespace AccessTrackControlManager
                 else
                 {
                     TCP_Messages.ServerToClientMessages.ErrorDevice_SC msg = new TCP_Messages.ServerToClientMessages.ErrorDevice_SC(deviceID, "Erro ao libertar terminal");
-                    _tpcServer.Send(adminUser.Socket, msg.GetByteListFromObject());
+                    _tcpServer.Send(adminUser.Socket, msg.GetByteListFromObject());
                     msg.Dispose();
                     return false;
                 }
@@ -705,7 +705,7 @@ namespace AccessTrackControlManager
             else
             {
                 TCP_Messages.ServerToClientMessages.ErrorDevice_SC msg = new TCP_Messages.ServerToClientMessages.ErrorDevice_SC(deviceID, "Erro ao libertar terminal");
-                _tpcServer.Send(adminUser.Socket, msg.GetByteListFromObject());
+                _tcpServer.Send(adminUser.Socket, msg.GetByteListFromObject());
                 msg.Dispose();
                 return false;
             }
@@ -751,13 +751,13 @@ namespace AccessTrackControlManager
                         }
                         OffMov = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(enrollNumber, verifyMode,
                                                                                                   inOutMode, workCode, dwDate, last, doorId, tnaEvent, eventType);
-                        _tpcServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
+                        _tcpServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
                         Thread.Sleep(10);
                     }
                     else if (index == OfflineMoviments.Rows.Count)
                     {
                         OffMov = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
-                        _tpcServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
+                        _tcpServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
                     }
                     index++;
                 }
@@ -765,14 +765,14 @@ namespace AccessTrackControlManager
                 if (OfflineMoviments.Rows.Count == 0)
                 {
                     OffMov = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
-                    _tpcServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
+                    _tcpServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
                 }
             }
             catch (Exception ex)
             {
                 AccessUtils.AccessUtils.Log.Error("Error send offline moviments: " + ex.Message, ex);
                 OffMov = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
-                _tpcServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
+                _tcpServer.Send(adminUser.Socket, OffMov.GetByteListFromObject());
             }
         }
 
@@ -780,7 +780,7 @@ namespace AccessTrackControlManager
         {
 
             int index = 1;
-            TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC DT = null;
+            TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC userMessage = null;
 
             if (UsersOnTerminal.Rows.Count == 0)
                 UsersOnTerminal.Rows.Add(new object[] { -1, string.Empty, "0", 1, false, string.Empty, new DataTable(), false, -1, new DataTable() });
@@ -865,17 +865,17 @@ namespace AccessTrackControlManager
                     empl.AddEmployeesToDelete(enrollNumber);
                     if (lastUser)
                     {
-                        DT = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
-                        _tpcServer.Send(adminUser.Socket, DT.GetByteListFromObject(devType));
+                        userMessage = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
+                        _tcpServer.Send(adminUser.Socket, userMessage.GetByteListFromObject(devType));
                     }
                 }
                 else
                 {
-                    DT = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(enrollNumber, name, password, privilege, enable, card, fingers, lastUser, rfidCustomID, faces);
-                    AccessUtils.AccessUtils.Log.Debug("user: " + DT);
+                    userMessage = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(enrollNumber, name, password, privilege, enable, card, fingers, lastUser, rfidCustomID, faces);
+                    AccessUtils.AccessUtils.Log.Debug("user: " + userMessage);
                     AccessUtils.AccessUtils.Log.Debug("adminUser.Socket: " + adminUser.Socket);
                     AccessUtils.AccessUtils.Log.Debug("devType: " + devType);
-                    _tpcServer.Send(adminUser.Socket, DT.GetByteListFromObject(devType));
+                    _tcpServer.Send(adminUser.Socket, userMessage.GetByteListFromObject(devType));
                     AccessUtils.AccessUtils.Log.Debug("Send success");
                 }
                 Thread.Sleep(100);
