@@ -42,7 +42,7 @@ namespace AccessTrackControlManager
             if (autenticationType == KimaldiKeyboardManager.KeyboardManager.AutenticationType.ByCard ||
                 autenticationType == KimaldiKeyboardManager.KeyboardManager.AutenticationType.ByCardAndFingerprint)
             {
-                Doors aDoor = (Doors)((Hashtable)_deviceDoors[e.IdDevice])[(int)e.DoorType];
+                Doors aDoor = (Doors)((Hashtable)_deviceDoors[e.IdDevice])[e.DoorType];
 
                 if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["VerifyQualeno"]) == true)
                 {
@@ -331,7 +331,7 @@ namespace AccessTrackControlManager
                     UserNr = aCR.VisitorNumber;
                 }
 
-                AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + (int)e.DoorType);
+                AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + e.DoorType);
                 AccessUtils.AccessUtils.Log.Debug("aDoor:  " + aDoor.RelayNumber);
 
 

@@ -519,8 +519,8 @@ namespace AccessTrackControlManager {
       try {
         if (!(pLot.ActualOcupation < pLot.MaxCapacity)) {
           //Open panels
-          var n_ParkingLotsPanels = new ParkingLotsPanels();
-          var lotsPanels = n_ParkingLotsPanels.GetParkingLotsPanel(idDevice, pLot.IdParkingLots,
+          var parkingLotsPanels = new ParkingLotsPanels();
+          var lotsPanels = parkingLotsPanels.GetParkingLotsPanel(idDevice, pLot.IdParkingLots,
             ParkingLotsStates.State.FULL);
           AccessUtils.AccessUtils.Log.Debug("FULL : Parking lot " + pLot.Name + " panels count : " + lotsPanels.Count);
           for (var j = 0; j < lotsPanels.Count; j++) {
@@ -537,8 +537,8 @@ namespace AccessTrackControlManager {
         }
         else {
           //Close panels
-          var n_ParkingLotsPanels = new ParkingLotsPanels();
-          var lotsPanels = n_ParkingLotsPanels.GetParkingLotsPanel(idDevice, pLot.IdParkingLots,
+          var parkingLotsPanels = new ParkingLotsPanels();
+          var lotsPanels = parkingLotsPanels.GetParkingLotsPanel(idDevice, pLot.IdParkingLots,
             ParkingLotsStates.State.FREE);
           AccessUtils.AccessUtils.Log.Debug("FREE : Parking lot " + pLot.Name + " panels count : " + lotsPanels.Count);
           for (var j = 0; j < lotsPanels.Count; j++) {

@@ -535,19 +535,19 @@ namespace AccessTrackControlManager
             {
                 string[] parameter = cmdMessage.Parameter.Split('|');
                 string devID = parameter[0].ToString();
-                int enrollNumber = Convert.ToInt32(parameter[1]);
-                string verifyType = parameter[2].ToString();
-                string doorId = parameter[3].ToString();
-                string desc = parameter[4].ToString();
-                string unlockTime = parameter[5].ToString();
+                int type = Convert.ToInt32(parameter[1]);
+                string tableName = parameter[2].ToString();
+                string data = parameter[3].ToString();
+                string filter = parameter[4].ToString();
+                string options = parameter[5].ToString();
                 string opType = parameter[6].ToString();
 
 
-                if (doorId != "")
+                if (data != "")
                 {
                     string result;
-                    bool sRes = _deviceManager.AddInbioData(devID, enrollNumber, verifyType, doorId, desc, unlockTime, out result);
-                    AccessUtils.AccessUtils.Log.Debug("result of set " + doorId + "inbio data: " + sRes.ToString() + " strResult: " + result);
+                    bool sRes = _deviceManager.AddInbioData(devID, type, tableName, data, filter, options, out result);
+                    AccessUtils.AccessUtils.Log.Debug("result of set " + data + "inbio data: " + sRes.ToString() + " strResult: " + result);
 
                     if (opType != "0")
                     {
